@@ -1,0 +1,13 @@
+using Autofac;
+using Oblatix.ManicTime.Server.AppSettings;
+
+namespace Oblatix.ManicTime.Server.Users;
+
+public class UserSettingsModule : Module
+{
+    protected override void Load(ContainerBuilder builder)
+    {
+        builder.RegisterType<WindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
+        builder.RegisterType<RequestUserHelper>().InstancePerLifetimeScope();
+    }
+}
