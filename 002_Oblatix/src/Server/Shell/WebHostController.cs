@@ -17,6 +17,7 @@ using System.Runtime.InteropServices;
 
 using System.ServiceProcess;
 using System.Globalization;
+using IWebHost = Oblatix.ManicTime.Server.Web.IWebHost;
 
 namespace Server.Shell
 {
@@ -131,7 +132,7 @@ namespace Server.Shell
                 _serviceProvider = AutofacConfiguratorFactory.Create(_appSettings, startupArguments).Configure();
                 _webHost = _serviceProvider.GetRequiredService<IWebHost>();
                 _webHost.Initialize<TStartup>(additionalControllerAssemblies, configurationFiles);
-                return start && _webHost.Start() ? _webHost.Url : null;
+                return start && Start(CancellationToken.None) ? _webHost.Url : null;
             }
             finally
             {
@@ -142,6 +143,16 @@ namespace Server.Shell
                 if (minActivityDate != null)
                     ApplicationLog.WriteInfo("Minimum activity date: {0}", minActivityDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
             }
+        }
+
+        /// <summary>
+        /// Starts the startup services, then the web host; false when the host did not start.
+        /// </summary>
+        public bool Start(CancellationToken cancellationToken)
+        {
+            _startupServiceController = _serviceProvider!.GetRequiredService<StartupServiceController>();
+            _startupServiceController.StartAllServicesAsync(cancellationToken).Wait(cancellationToken);
+            return _webHost!.Start();
         }
 
         public void Shutdown()

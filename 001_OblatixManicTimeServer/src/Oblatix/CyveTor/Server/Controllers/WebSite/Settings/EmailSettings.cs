@@ -1,7 +1,7 @@
-using Oblatix.CyveTor.Server.Global.Settings;
-using Oblatix.CyveTor.Shared.AppSettings;
+using Oblatix.ManicTime.Server.Global.Settings;
+using Oblatix.ManicTime.Shared.AppSettings;
 
-namespace Oblatix.CyveTor.Server.Controllers.WebSite.Settings;
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Settings;
 
 /// <summary>
 /// View model for the outgoing e-mail settings; all values come from one settings snapshot, read

@@ -1,16 +1,16 @@
-using Oblatix.CyveTor.Server.LeaveOfAbsence;
-using Oblatix.CyveTor.Server.Reporting.ReportQueries.Work;
-using Oblatix.CyveTor.Server.WorkFreeDays;
-using Oblatix.CyveTor.Shared.Dtos.Work;
-using Oblatix.CyveTor.Shared.Extensions;
-using Oblatix.CyveTor.Shared.Helpers;
-using Oblatix.CyveTor.Shared.Intervals;
-using Oblatix.CyveTor.Shared.Time;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.Reporting.ReportQueries.Work;
+using Oblatix.ManicTime.Server.WorkFreeDays;
+using Oblatix.ManicTime.Shared.Dtos.Work;
+using Oblatix.ManicTime.Shared.Extensions;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Intervals;
+using Oblatix.ManicTime.Shared.Time;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Oblatix.CyveTor.Server.Controllers.WebSite.Personal.Dashboard;
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Personal.Dashboard;
 
 public record DayWorkSummary(
 	DateOnly Date,

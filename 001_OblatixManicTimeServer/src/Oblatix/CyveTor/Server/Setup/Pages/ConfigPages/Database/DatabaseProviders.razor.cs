@@ -1,16 +1,16 @@
-using Oblatix.CyveTor.Server.Setup.DatabaseConnectionHandling;
-using Oblatix.CyveTor.Server.Setup.DatabaseHandling;
-using Oblatix.CyveTor.Server.Setup.Pages.Layouts;
-using Oblatix.CyveTor.Server.TranslationServices;
-using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.Databases;
-using Oblatix.CyveTor.Shared.Databases.Sql;
+using Oblatix.ManicTime.Server.Setup.DatabaseConnectionHandling;
+using Oblatix.ManicTime.Server.Setup.DatabaseHandling;
+using Oblatix.ManicTime.Server.Setup.Pages.Layouts;
+using Oblatix.ManicTime.Server.TranslationServices;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Databases;
+using Oblatix.ManicTime.Shared.Databases.Sql;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Logging;
 
-namespace Oblatix.CyveTor.Server.Setup.Pages.ConfigPages.Database;
+namespace Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.Database;
 
 [Route("/databaseProviders")]
 public class DatabaseProviders : ComponentBase

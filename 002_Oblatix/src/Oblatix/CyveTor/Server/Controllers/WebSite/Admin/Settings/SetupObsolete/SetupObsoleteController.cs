@@ -5,19 +5,19 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.SetupObsolete.DeploymentFile;
-using Oblatix.CyveTor.Server.Security;
-using Oblatix.CyveTor.Shared.AppSettings;
-using Oblatix.CyveTor.Shared.Helpers;
-using Oblatix.CyveTor.Shared.Http;
-using Oblatix.CyveTor.Shared.Logging;
-using Oblatix.CyveTor.Shared.UserSettings.Dto;
-using Oblatix.CyveTor.Shared.UserSettings.Dto.Common;
-using Oblatix.CyveTor.Shared.Xml;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsolete.DeploymentFile;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Http;
+using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.UserSettings.Dto;
+using Oblatix.ManicTime.Shared.UserSettings.Dto.Common;
+using Oblatix.ManicTime.Shared.Xml;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 
-namespace Oblatix.CyveTor.Server.Controllers.WebSite.Admin.Settings.SetupObsolete
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsolete
 {
     [Route("ui-api/setup-obsolete")]
     public class SetupObsoleteController : Controller

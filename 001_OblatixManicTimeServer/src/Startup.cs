@@ -1,0 +1,36 @@
+using Microsoft.AspNetCore.Mvc.Infrastructure;
+using Oblatix.ManicTime.Server.Plugins;
+using Oblatix.ManicTime.Server.Profiling;
+using Oblatix.ManicTime.Server.Web;
+
+namespace Oblatix.ManicTime.Server;
+
+public class Startup
+{
+	public void ConfigureServices(IServiceCollection services)
+	{
+		services.AddHttpContextAccessor();
+		services.AddControllers(options =>
+		{
+			options.Filters.Add<ActionProfilerFilter>();
+			options.Filters.Add<ExceptionFilter>();
+		}).AddNewtonsoftJson();
+		services.AddSingleton<PluginActionDescriptorChangeProvider>();
+		services.AddSingleton<IActionDescriptorChangeProvider>(s => s.GetRequiredService<PluginActionDescriptorChangeProvider>());
+		services.AddAuthorization();
+	}
+
+	public void Configure(IApplicationBuilder app, IWebHostEnvironment environment, ServerStartupArguments startupArguments)
+	{
+		if (startupArguments.PathBase != null)
+			app.UsePathBase(startupArguments.PathBase);
+		app.UseMiddleware<RequestProfilerMiddleware>();
+		var fileProvider = new IndexFileProvider(environment.WebRootFileProvider, app.ApplicationServices.GetRequiredService<IHttpContextAccessor>());
+		app.UseDefaultFiles(new DefaultFilesOptions { FileProvider = fileProvider });
+		app.UseStaticFiles(new StaticFileOptions { FileProvider = fileProvider });
+		app.UseRouting();
+		app.UseAuthentication();
+		app.UseAuthorization();
+		app.UseEndpoints(endpoints => endpoints.MapControllers());
+	}
+}

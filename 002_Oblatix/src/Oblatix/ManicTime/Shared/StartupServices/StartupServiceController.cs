@@ -1,0 +1,46 @@
+using Oblatix.ManicTime.Shared.Logging;
+
+namespace Oblatix.ManicTime.Shared.StartupServices;
+
+public interface IStartupService
+{
+	Task StartAsync(CancellationToken cancellationToken);
+
+	Task StopAsync(CancellationToken cancellationToken);
+}
+
+/// <summary>
+/// Starts the registered startup services in registration order and stops them in reverse.
+/// </summary>
+public class StartupServiceController
+{
+	private readonly IStartupService[] _services;
+
+	public StartupServiceController(IEnumerable<IStartupService> services)
+	{
+		_services = services.ToArray();
+	}
+
+	public async Task StartAllServicesAsync(CancellationToken cancellationToken)
+	{
+		foreach (var service in _services)
+			await service.StartAsync(cancellationToken).ConfigureAwait(false);
+	}
+
+	public async Task StopAllServicesAsync(TimeSpan timeout, CancellationToken cancellationToken)
+	{
+		using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+		timeoutSource.CancelAfter(timeout);
+		foreach (var service in _services.Reverse())
+		{
+			try
+			{
+				await service.StopAsync(timeoutSource.Token).ConfigureAwait(false);
+			}
+			catch (Exception ex)
+			{
+				ApplicationLog.WriteError(ex);
+			}
+		}
+	}
+}

@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Shared.StartupServices;
+
+public class StorageConfigurationStartupService
+{
+	public static string DefaultProviderName { get; set; } = "SQLite";
+}

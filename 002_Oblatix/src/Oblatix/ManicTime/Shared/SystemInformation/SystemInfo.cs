@@ -1,0 +1,12 @@
+using System.Runtime.InteropServices;
+
+namespace Oblatix.ManicTime.Shared.SystemInformation;
+
+public class SystemInfo
+{
+	public static SystemInfo Current { get; } = new();
+
+	public string ApplicationVersionString { get; } = MainAssembly.Current.GetName().Version?.ToString() ?? "0.0.0.0";
+
+	public string OperatingSystem { get; } = RuntimeInformation.OSDescription;
+}
