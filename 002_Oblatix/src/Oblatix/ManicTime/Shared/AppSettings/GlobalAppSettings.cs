@@ -151,6 +151,12 @@ public class GlobalAppSettings
 public interface IGlobalAppSettingsSnapshot
 {
 	JToken? GetValue(string key);
+
+	/// <summary>
+	/// "ManicTime" (the default), "Windows" or "OpenIdConnect". An interface member, so that code
+	/// without a using of this namespace sees it too.
+	/// </summary>
+	string AuthenticationType() => GetValue("AuthenticationType")?.ToObject<string>() ?? "ManicTime";
 }
 
 /// <summary>

@@ -32,9 +32,4 @@ public static class GlobalAppSettingsSnapshotExtensions
 	{
 		return snapshot.Get<DateTime?>("MinActivityDate");
 	}
-
-	public static string AuthenticationType(this IGlobalAppSettingsSnapshot snapshot)
-	{
-		return snapshot.Get<string>("AuthenticationType") ?? "ManicTime";
-	}
 }
