@@ -1,6 +1,8 @@
+using Microsoft.AspNetCore.Hosting.StaticWebAssets;
 using Microsoft.AspNetCore.Mvc.Infrastructure;
 using Oblatix.ManicTime.Server.Plugins;
 using Oblatix.ManicTime.Server.Profiling;
+using Oblatix.ManicTime.Server.Setup.Pages;
 using Oblatix.ManicTime.Server.Web;
 
 namespace Oblatix.ManicTime.Server;
@@ -18,6 +20,7 @@ public class Startup
 		services.AddSingleton<PluginActionDescriptorChangeProvider>();
 		services.AddSingleton<IActionDescriptorChangeProvider>(s => s.GetRequiredService<PluginActionDescriptorChangeProvider>());
 		services.AddAuthorization();
+		services.AddRazorComponents().AddInteractiveServerComponents();
 	}
 
 	public void Configure(IApplicationBuilder app, IWebHostEnvironment environment, ServerStartupArguments startupArguments)
@@ -25,12 +28,19 @@ public class Startup
 		if (startupArguments.PathBase != null)
 			app.UsePathBase(startupArguments.PathBase);
 		app.UseMiddleware<RequestProfilerMiddleware>();
+		// The framework's _framework/blazor.web.js, served from the build's static web assets outside publish too.
+		StaticWebAssetsLoader.UseStaticWebAssets(environment, app.ApplicationServices.GetRequiredService<IConfiguration>());
 		var fileProvider = new IndexFileProvider(environment.WebRootFileProvider, app.ApplicationServices.GetRequiredService<IHttpContextAccessor>());
 		app.UseDefaultFiles(new DefaultFilesOptions { FileProvider = fileProvider });
 		app.UseStaticFiles(new StaticFileOptions { FileProvider = fileProvider });
 		app.UseRouting();
 		app.UseAuthentication();
 		app.UseAuthorization();
-		app.UseEndpoints(endpoints => endpoints.MapControllers());
+		app.UseAntiforgery();
+		app.UseEndpoints(endpoints =>
+		{
+			endpoints.MapControllers();
+			endpoints.MapRazorComponents<App>().AddInteractiveServerRenderMode();
+		});
 	}
 }
