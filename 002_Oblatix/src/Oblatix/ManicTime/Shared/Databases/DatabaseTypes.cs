@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.StartupServices;
 
 namespace Oblatix.ManicTime.Shared.Databases;
 
@@ -24,7 +25,7 @@ public static class ConnectionInfoSettingsExtensions
 	{
 		var connectionStrings = snapshot.GetValue(ConnectionStringsKey) as JObject;
 		return new ConnectionInfo(
-			snapshot.Get<string>(DatabaseProviderKey) ?? "SQLite",
+			snapshot.Get<string>(DatabaseProviderKey) ?? StorageConfigurationStartupService.DefaultProviderName,
 			connectionStrings?.Value<string>(databaseType.ToString()));
 	}
 }
