@@ -28,7 +28,8 @@ public static class Program
 			e.Cancel = true;
 			stopped.Set();
 		};
-		AppDomain.CurrentDomain.ProcessExit += (_, _) => stopped.Set();
+		// The host's console lifetime cancels SIGTERM, so the process would not exit without this.
+		using var terminate = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGTERM, _ => stopped.Set());
 
 		var url = Start(controller, startupArguments);
 		if (url != null)

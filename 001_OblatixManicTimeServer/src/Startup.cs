@@ -1,9 +1,13 @@
+using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Hosting.StaticWebAssets;
 using Microsoft.AspNetCore.Mvc.Infrastructure;
 using Oblatix.ManicTime.Server.Plugins;
 using Oblatix.ManicTime.Server.Profiling;
+using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Setup.Pages;
 using Oblatix.ManicTime.Server.Web;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server;
 
@@ -19,6 +23,8 @@ public class Startup
 		}).AddNewtonsoftJson();
 		services.AddSingleton<PluginActionDescriptorChangeProvider>();
 		services.AddSingleton<IActionDescriptorChangeProvider>(s => s.GetRequiredService<PluginActionDescriptorChangeProvider>());
+		services.AddAuthentication(ManicTimeAuthenticationHandler.SchemeName)
+			.AddScheme<AuthenticationSchemeOptions, ManicTimeAuthenticationHandler>(ManicTimeAuthenticationHandler.SchemeName, null);
 		services.AddAuthorization();
 		services.AddRazorComponents().AddInteractiveServerComponents();
 	}
@@ -35,6 +41,12 @@ public class Startup
 		app.UseStaticFiles(new StaticFileOptions { FileProvider = fileProvider });
 		app.UseRouting();
 		app.UseAuthentication();
+		// The signed-in user is the tenant whose data the request's code works on.
+		app.Use(async (context, next) =>
+		{
+			using (TenantAccessor.Set(new Tenant((context.Items[typeof(ServerUser)] as ServerUser)?.UserId)))
+				await next(context);
+		});
 		app.UseAuthorization();
 		app.UseAntiforgery();
 		app.UseEndpoints(endpoints =>

@@ -18,7 +18,8 @@ public class StartupServiceController
 
 	public StartupServiceController(IEnumerable<IStartupService> services)
 	{
-		_services = services.ToArray();
+		// The storage comes first: every other startup service reads its databases.
+		_services = services.OrderBy(s => s is StorageConfigurationStartupService ? 0 : 1).ToArray();
 	}
 
 	public async Task StartAllServicesAsync(CancellationToken cancellationToken)
