@@ -1,3 +1,4 @@
+using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Time;
 
@@ -9,10 +10,10 @@ namespace Oblatix.ManicTime.Shared.DayStartShifting;
 public static class DayStartShiftExtensions
 {
 	/// <summary>
-	/// The global day start, setting "DayStartShift" as a time span ("06:00:00"); none when unset.
+	/// The global day start, setting DayStartShift as a time span ("06:00:00"); none when unset.
 	/// </summary>
 	public static DayStartShift GetDayStartShift(this IGlobalAppSettingsSnapshot snapshot)
-		=> new((int)(snapshot.Get<TimeSpan?>("DayStartShift") ?? TimeSpan.Zero).TotalSeconds);
+		=> new((int)(snapshot.Get<TimeSpan?>(ManicTimeServerSettingKeys.DayStartShift) ?? TimeSpan.Zero).TotalSeconds);
 
 	public static DateTimeSeconds RealDayStartTime(this DateOnly date, DayStartShift dayStartShift)
 		=> new DateTimeSeconds(date.ToDateTime()).AddSeconds(dayStartShift.Seconds);

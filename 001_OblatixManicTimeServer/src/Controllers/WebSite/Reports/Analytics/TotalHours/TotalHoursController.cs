@@ -89,9 +89,9 @@ public class TotalHoursController : Controller
 			userIds,
 			cancellationToken);
 
-		// The dates make a round trip through ToDate before being passed to the query.
+		// The dates go to the query as given, as in Get.
 		var query = new GroupDayWorkSummaryQuery(
-			from.ToDate().ToDateOnly(), to.ToDate().ToDateOnly(),
+			from, to,
 			timelineFilter,
 			(GroupByUnit)groupBy,
 			AnalyticsService.ParseDaysOfWeek(daysOfWeek)?.ToHashSet());
