@@ -65,12 +65,13 @@ public class UserDatabase : IUserDatabase, IDocumentDatabase
 	{
 		var configuration = DocumentConfiguration.Create<UserDocument>()
 			.SetDocumentType("User")
-			.SetId(d => d.User.UserId, isAutoIncrement: false)
+			.SetId(d => d.Id, isAutoIncrement: false)
 			.SetComputedOwner(d => d.User.UserId.ToString())
 			.SetComputedKey(d => UserTypeAndKey.Format(d.User.UserType, d.User.UserKey.ToLowerInvariant()))
 			.SetComputedTimestamp(d => d.Timestamp, t => RandomSequence.Parse(t).Next().Format())
 			.SetUpdatedUtcTime(d => d.UpdatedUtcTime)
 			.DoNotSerialize(d => d.Timestamp)
+			.DoNotSerialize(d => d.Id)
 			.SetUpdateDocumentMetadata((d, m) =>
 			{
 				d.Timestamp = m.Timestamp;
@@ -85,6 +86,7 @@ public class UserDatabase : IUserDatabase, IDocumentDatabase
 	public class UserDocument
 	{
 		public ServerUser User { get; set; } = null!;
+		public int Id { get => User.UserId; set => User = User with { UserId = value }; }
 		public string? Timestamp { get; set; }
 		public DateTime UpdatedUtcTime { get; set; }
 	}
