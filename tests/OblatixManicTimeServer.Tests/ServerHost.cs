@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server;
 using Server.Shell;
@@ -42,6 +43,9 @@ public sealed class ServerHost : IDisposable
 	public string Url { get; }
 
 	public HttpClient Client { get; }
+
+	/// <summary>The program's root container.</summary>
+	public IServiceProvider Services => (IServiceProvider)typeof(WebHostController).GetField("_serviceProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_controller)!;
 
 	public static int FreePort()
 	{

@@ -17,7 +17,7 @@ namespace Oblatix.ManicTime.Server.Notifications
             builder.RegisterType<NotificationService>()
                 .InstancePerLifetimeScope();
 
-            builder.RegisterType<NotificationsSavedService>()
+            builder.RegisterType<NotificationsSavedService>().AsSelf().AsImplementedInterfaces()
                 .SingleInstance();
 
             // Singleton, so the work it starts can outlive the request that started it.

@@ -10,7 +10,8 @@ public interface IStartupService
 }
 
 /// <summary>
-/// Starts the registered startup services in registration order and stops them in reverse.
+/// Starts the registered startup services in registration order, the storage first, so that the
+/// others find the databases configured; stops them in reverse.
 /// </summary>
 public class StartupServiceController
 {
@@ -18,7 +19,7 @@ public class StartupServiceController
 
 	public StartupServiceController(IEnumerable<IStartupService> services)
 	{
-		_services = services.ToArray();
+		_services = services.OrderBy(s => s is StorageConfigurationStartupService ? 0 : 1).ToArray();
 	}
 
 	public async Task StartAllServicesAsync(CancellationToken cancellationToken)

@@ -1,0 +1,10 @@
+namespace Oblatix.ManicTime.Server.Notifications
+{
+    public enum NotificationType
+    {
+        InProgress,
+        Success,
+        Error,
+        Info
+    }
+}
