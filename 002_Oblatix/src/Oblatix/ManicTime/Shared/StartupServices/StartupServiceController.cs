@@ -10,7 +10,8 @@ public interface IStartupService
 }
 
 /// <summary>
-/// Starts the registered startup services in registration order and stops them in reverse.
+/// Starts the registered startup services in registration order, the storage first, so that the
+/// others find the databases configured; stops them in reverse.
 /// </summary>
 public class StartupServiceController
 {
