@@ -2,6 +2,7 @@ using Oblatix.ManicTime.Server.WorkFreeDays;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Server.Reporting.ReportQueries.Work;
 using Oblatix.ManicTime.Shared.Dtos.Work;
+using Oblatix.ManicTime.Shared.Time;
 
 namespace Oblatix.ManicTime.Server.Settings;
 
@@ -15,6 +16,9 @@ public class ManicTimeServerSettingKeys
 
 	/// <summary>A WorkTimeActiveTimeSettings object.</summary>
 	public const string WorkTimeActiveTime = "WorkTimeActiveTime";
+
+	/// <summary>The work time expected of a work day as a time span, "08:00:00".</summary>
+	public const string ExpectedWorkDayWorkTime = "ExpectedWorkDayWorkTime";
 }
 
 /// <summary>
@@ -46,6 +50,12 @@ public static class WorkTimeSettingsExtensions
 	public static WorkTimeActiveTimeSettings GetWorkTimeActiveTime(this IGlobalAppSettingsSnapshot snapshot)
 		=> snapshot.Get<WorkTimeActiveTimeSettings>(ManicTimeServerSettingKeys.WorkTimeActiveTime)
 			?? new WorkTimeActiveTimeSettings(WorkActiveTimeSource.ComputerUsage);
+
+	/// <summary>
+	/// Eight hours when unset.
+	/// </summary>
+	public static TimeSpanSeconds GetExpectedWorkDayWorkTime(this IGlobalAppSettingsSnapshot snapshot)
+		=> new((long)(snapshot.Get<TimeSpan?>(ManicTimeServerSettingKeys.ExpectedWorkDayWorkTime) ?? TimeSpan.FromHours(8)).TotalSeconds);
 
 	/// <summary>
 	/// Whether a timeline schema feeds work reports: computer usage gives the active time and tags

@@ -14,3 +14,11 @@ public class RangeService
 
 	public DateOnly GetWeekStart(DateOnly date) => date.AddDays(-(((int)date.DayOfWeek - (int)FirstDayOfWeek + 7) % 7));
 }
+
+/// <summary>
+/// Creates the range service of a request, with the first weekday of the request's culture.
+/// </summary>
+public class RangeServiceProvider
+{
+	public RangeService Create() => new(System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek);
+}
