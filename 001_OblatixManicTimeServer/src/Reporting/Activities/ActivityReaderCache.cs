@@ -6,7 +6,7 @@ namespace Oblatix.ManicTime.Server.Reporting.Activities;
 
 /// <summary>
 /// Holds each result for 10 seconds, up to 1000 entries. A failed load is cached as well and is
-/// rethrown to every caller using that key until the entry expires.
+/// rethrown to every caller using that key until the entry expires; a cancelled load is not cached.
 /// </summary>
 public class ActivityReaderCache<T>
 {
@@ -25,7 +25,7 @@ public class ActivityReaderCache<T>
         _garbageCollector = new ActivityReaderCacheGarbageCollector(() =>
         {
             _cache.CollectGarbage();
-            return _cache.Capacity == 0;
+            return _cache.Count == 0;
         }, cacheDuration);
     }
 
@@ -48,7 +48,7 @@ public class ActivityReaderCache<T>
                     throw new InvalidOperationException("Cannot store null value");
                 }
             }
-            catch (Exception e)
+            catch (Exception e) when (e is not OperationCanceledException)
             {
                 // ExceptionDispatchInfo keeps the original stack trace when the exception is
                 // rethrown to later callers.
