@@ -24,7 +24,7 @@ public sealed record Timeline
 	/// <summary>The home environment (device), TimelineEnvironment.ServerEnvironmentId for server-home timelines.</summary>
 	public string? EnvironmentId { get; init; }
 
-	public ChangeLogSchema Schema { get; init; } = ChangeLogSchemas.Tag;
+	public required ChangeLogSchema Schema { get; init; }
 
 	/// <summary>Set for a timeline read live from an external source; such a timeline has no change log.</summary>
 	public TimelineSource? Source { get; init; }
