@@ -1,18 +1,18 @@
 namespace Oblatix.ManicTime.Server.Resources;
 
 /// <summary>
-/// One legacy publish of a timeline: its schema name, optionally its device, and the folders,
-/// groups, group lists and activities to create or update, each under the client's own string id.
+/// One legacy publish: the schema name, optionally the device, and the folders, groups, group lists
+/// and activities to create or update, each under the client's own id.
 /// </summary>
 public class ActivityUpdatesResource
 {
 	public string SchemaName { get; set; } = "";
 	public string? EnvironmentId { get; set; }
 	public string? DeviceName { get; set; }
-	public FolderResource[] Folders { get; set; } = Array.Empty<FolderResource>();
-	public GroupResource[] Groups { get; set; } = Array.Empty<GroupResource>();
-	public GroupListResource[] GroupLists { get; set; } = Array.Empty<GroupListResource>();
-	public ActivityResource[] Activities { get; set; } = Array.Empty<ActivityResource>();
+	public FolderResource[] Folders { get; set; } = [];
+	public GroupResource[] Groups { get; set; } = [];
+	public GroupListResource[] GroupLists { get; set; } = [];
+	public ActivityResource[] Activities { get; set; } = [];
 }
 
 public class FolderResource
@@ -42,7 +42,7 @@ public class GroupListResource
 {
 	public string GroupListId { get; set; } = "";
 	public string? Color { get; set; }
-	public string[] GroupIds { get; set; } = Array.Empty<string>();
+	public string[] GroupIds { get; set; } = [];
 }
 
 public class ActivityResource

@@ -8,8 +8,8 @@ public class LruCache<TKey, TValue> where TKey : notnull
 {
 	private readonly int _maxSize;
 	private readonly TimeSpan _itemMaxAge;
-	private readonly Dictionary<TKey, LinkedListNode<(TKey Key, TValue Value, DateTime AddedUtc)>> _nodes = new();
-	private readonly LinkedList<(TKey Key, TValue Value, DateTime AddedUtc)> _recentFirst = new();
+	private readonly Dictionary<TKey, (TValue Value, DateTime AddedUtc, long LastUse)> _entries = new();
+	private long _uses;
 
 	public LruCache(int maxSize, TimeSpan itemMaxAge)
 	{
@@ -22,40 +22,37 @@ public class LruCache<TKey, TValue> where TKey : notnull
 	{
 		get
 		{
-			lock (_nodes)
+			lock (_entries)
 			{
-				return _nodes.Count;
+				return _entries.Count;
 			}
 		}
 	}
 
 	public bool TryGetValue(TKey key, out TValue value)
 	{
-		lock (_nodes)
+		lock (_entries)
 		{
-			if (_nodes.TryGetValue(key, out var node) && !IsExpired(node.Value.AddedUtc))
+			var found = _entries.TryGetValue(key, out var entry) && DateTime.UtcNow - entry.AddedUtc <= _itemMaxAge;
+			if (found)
 			{
-				_recentFirst.Remove(node);
-				_recentFirst.AddFirst(node);
-				value = node.Value.Value;
-				return true;
+				_entries[key] = entry with { LastUse = ++_uses };
 			}
 
-			value = default!;
-			return false;
+			value = found ? entry.Value : default!;
+			return found;
 		}
 	}
 
 	/// <summary>Adds the entry, replacing an entry with the same key.</summary>
 	public void Add(TKey key, TValue value)
 	{
-		lock (_nodes)
+		lock (_entries)
 		{
-			Remove(key);
-			_nodes[key] = _recentFirst.AddFirst((key, value, DateTime.UtcNow));
-			if (_nodes.Count > _maxSize)
+			_entries[key] = (value, DateTime.UtcNow, ++_uses);
+			if (_entries.Count > _maxSize)
 			{
-				Remove(_recentFirst.Last!.Value.Key);
+				_entries.Remove(_entries.MinBy(e => e.Value.LastUse).Key);
 			}
 		}
 	}
@@ -63,22 +60,12 @@ public class LruCache<TKey, TValue> where TKey : notnull
 	/// <summary>Removes the expired entries.</summary>
 	public void CollectGarbage()
 	{
-		lock (_nodes)
+		lock (_entries)
 		{
-			foreach (var entry in _recentFirst.Where(e => IsExpired(e.AddedUtc)).ToArray())
+			foreach (var key in _entries.Where(e => DateTime.UtcNow - e.Value.AddedUtc > _itemMaxAge).Select(e => e.Key).ToArray())
 			{
-				Remove(entry.Key);
+				_entries.Remove(key);
 			}
 		}
 	}
-
-	private void Remove(TKey key)
-	{
-		if (_nodes.Remove(key, out var node))
-		{
-			_recentFirst.Remove(node);
-		}
-	}
-
-	private bool IsExpired(DateTime addedUtc) => DateTime.UtcNow - addedUtc > _itemMaxAge;
 }

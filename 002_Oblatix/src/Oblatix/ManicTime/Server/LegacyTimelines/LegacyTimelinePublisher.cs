@@ -47,7 +47,7 @@ public class LegacyTimelinePublisher
 				TimelineKey = timelineKey,
 				OwnerId = userId,
 				EnvironmentId = updates.EnvironmentId,
-				Schema = ChangeLogSchemas.Get(updates.SchemaName)
+				Schema = ChangeLogSchemas.Create(updates.SchemaName)
 			}, cancellationToken).ConfigureAwait(false);
 
 		if (timeline.OwnerId != userId)

@@ -16,59 +16,48 @@ public class AsyncLockWithKey
 
 	public async Task<IDisposable> LockAsync(string key, CancellationToken cancellationToken = default)
 	{
-		SemaphoreSlim semaphore;
-		lock (_locks)
-		{
-			var entry = _locks.TryGetValue(key, out var held) ? held : (Semaphore: new SemaphoreSlim(1, 1), Users: 0);
-			_locks[key] = (entry.Semaphore, entry.Users + 1);
-			semaphore = entry.Semaphore;
-		}
-
+		var semaphore = CountUser(key, 1);
 		try
 		{
 			await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
 		}
 		catch
 		{
-			Leave(key);
+			CountUser(key, -1);
 			throw;
 		}
 
 		return new Releaser(() =>
 		{
 			semaphore.Release();
-			Leave(key);
+			CountUser(key, -1);
 		});
 	}
 
-	private void Leave(string key)
+	/// <summary>Counts a holder or waiter of the key in (+1) or out (-1); returns the key's semaphore.</summary>
+	private SemaphoreSlim CountUser(string key, int change)
 	{
 		lock (_locks)
 		{
-			var entry = _locks[key];
-			if (entry.Users == 1 && _removeUnusedKeys)
+			var entry = _locks.TryGetValue(key, out var held) ? held : (Semaphore: new SemaphoreSlim(1, 1), Users: 0);
+			entry.Users += change;
+			if (entry.Users == 0 && _removeUnusedKeys)
 			{
 				_locks.Remove(key);
 			}
 			else
 			{
-				_locks[key] = (entry.Semaphore, entry.Users - 1);
+				_locks[key] = entry;
 			}
+
+			return entry.Semaphore;
 		}
 	}
 
-	private sealed class Releaser : IDisposable
+	private sealed class Releaser(Action release) : IDisposable
 	{
-		private Action? _release;
+		private Action? _release = release;
 
-		public Releaser(Action release)
-		{
-			_release = release;
-		}
-
-		public void Dispose()
-		{
-			Interlocked.Exchange(ref _release, null)?.Invoke();
-		}
+		public void Dispose() => Interlocked.Exchange(ref _release, null)?.Invoke();
 	}
 }

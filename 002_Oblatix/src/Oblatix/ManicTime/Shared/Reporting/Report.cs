@@ -1,9 +1,8 @@
 namespace Oblatix.ManicTime.Shared.Reporting;
 
 /// <summary>
-/// The report of one timeline's change log, stored in the Reports database under the timeline's
-/// publish key: the change log position up to which changes are applied, and the time span of its
-/// activities. Its entities are stored beside it as ReportEntity documents.
+/// The report of a timeline's change log, under its publish key: the position up to which changes
+/// are applied and the time span of its activities; its entities are ReportEntity documents.
 /// </summary>
 public sealed record Report
 {

@@ -19,19 +19,15 @@ public class TimelineEnvironmentDatabase : IDocumentDatabase
 	/// <summary>Null for a null or unknown id.</summary>
 	public async Task<TimelineEnvironment?> GetAsync(string? environmentId, CancellationToken cancellationToken)
 	{
-		if (environmentId == null || environmentId == TimelineEnvironment.Server.EnvironmentId)
-		{
-			return environmentId == null ? null : TimelineEnvironment.Server;
-		}
-
-		return await _environments.GetByKeyAsync(environmentId, cancellationToken).ConfigureAwait(false);
+		return environmentId == TimelineEnvironment.Server.EnvironmentId ? TimelineEnvironment.Server
+			: environmentId == null ? null : await _environments.GetByKeyAsync(environmentId, cancellationToken).ConfigureAwait(false);
 	}
 
 	/// <summary>Stores the environment, replacing the one with the same id.</summary>
 	public async Task SaveAsync(TimelineEnvironment environment, CancellationToken cancellationToken)
 	{
 		var stored = await _environments.GetByKeyAsync(environment.EnvironmentId, cancellationToken).ConfigureAwait(false);
-		if (stored == null || stored.DeviceName != environment.DeviceName)
+		if (stored?.DeviceName != environment.DeviceName)
 		{
 			await _environments.ExecuteBatchAsync(new[]
 			{

@@ -142,6 +142,6 @@ public class TimelineService : ITimelineService, IDocumentDatabase
 
 		public string TimelineKey { get; init; } = "";
 
-		public Change[] Changes { get; init; } = Array.Empty<Change>();
+		public Change[] Changes { get; init; } = [];
 	}
 }

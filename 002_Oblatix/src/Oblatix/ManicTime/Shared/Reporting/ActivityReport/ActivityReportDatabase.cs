@@ -16,10 +16,7 @@ public interface IEntityReportDatabase
 	/// <summary>The report's entities, deleted ones included; empty for a missing report.</summary>
 	Task<ReportEntitySet> GetEntitiesAsync(string publishKey, CancellationToken cancellationToken);
 
-	/// <summary>
-	/// Applies the changes after the report's position, creating the report on the first one, and
-	/// returns the report.
-	/// </summary>
+	/// <summary>Applies the changes after the report's position (creating the report) and returns it.</summary>
 	Task<Report> ApplyChangesAsync(string publishKey, IEnumerable<Change> changes, CancellationToken cancellationToken);
 
 	Task DeleteReportAsync(string publishKey, CancellationToken cancellationToken);
@@ -37,9 +34,8 @@ public interface IActivityReportDatabase
 }
 
 /// <summary>
-/// Keeps the reports in the Reports database: one Report document per publish key and one
-/// ReportEntity document per entity, owned by the publish key. Changes are applied one append at
-/// a time.
+/// Keeps in the Reports database one Report document per publish key and one ReportEntity
+/// document per entity, owned by the publish key; applies one append at a time.
 /// </summary>
 public class ActivityReportDatabase : IActivityReportDatabase, IEntityReportDatabase, IDocumentDatabase
 {
@@ -72,11 +68,6 @@ public class ActivityReportDatabase : IActivityReportDatabase, IEntityReportData
 		{
 			var report = await GetReportAsync(publishKey, cancellationToken).ConfigureAwait(false) ?? new Report { PublishKey = publishKey };
 			var (reportAfter, changed) = (await GetEntitiesAsync(publishKey, cancellationToken).ConfigureAwait(false)).Apply(report, changes);
-			if (report.Id != 0 && changed.Length == 0 && reportAfter == report)
-			{
-				return report;
-			}
-
 			// Ids are handed out here, under the lock, rather than by the store one create at a time.
 			var lastId = (await _entities.GetAllAsync(cancellationToken).ConfigureAwait(false)).Select(e => e.Id).DefaultIfEmpty().Max();
 			await _entities.ExecuteBatchAsync(changed

@@ -41,7 +41,7 @@ public class ActivityReportGroup
 public class ActivityReportGroupList
 {
 	public int GroupListId { get; set; }
-	public int[] GroupIds { get; set; } = Array.Empty<int>();
+	public int[] GroupIds { get; set; } = [];
 	public EntityValues? Values { get; set; }
 }
 

@@ -3,10 +3,7 @@ using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
 
 namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 
-/// <summary>
-/// One entity of a report: the values of its last change, or null once deleted; a deleted entity
-/// is kept, so incremental reads can report its deletion.
-/// </summary>
+/// <summary>One entity of a report: the values of its last change; null once deleted, kept for incremental reads.</summary>
 public sealed record ReportEntity
 {
 	/// <summary>The document id.</summary>
@@ -30,10 +27,7 @@ public sealed record ReportEntity
 	public bool IsDeleted => Values == null;
 }
 
-/// <summary>
-/// The entities of one report by type and id. Applying changes replaces the values of each
-/// changed entity, advances the report's position and recomputes its activity time span.
-/// </summary>
+/// <summary>The entities of one report by type and id.</summary>
 public class ReportEntitySet
 {
 	private readonly Dictionary<(string EntityType, int EntityId), ReportEntity> _entities;
@@ -56,8 +50,8 @@ public class ReportEntitySet
 	}
 
 	/// <summary>
-	/// Applies, in order, the changes after the report's position. Returns the report at its new
-	/// position and the last version of each changed entity.
+	/// Applies the changes after the report's position in order: replaces each entity's values,
+	/// advances the position and recomputes the activity time span. Returns the changed entities.
 	/// </summary>
 	public (Report Report, ReportEntity[] Changed) Apply(Report report, IEnumerable<Change> changes)
 	{

@@ -15,16 +15,12 @@ public static class ChangeEntityTypes
 	public const string Folder = "folder";
 }
 
-/// <summary>
-/// The state of a timeline's change log: the id of its last change (null while empty) and the last
-/// entity id it handed out.
-/// </summary>
+/// <summary>A change log's last change id (null while empty) and the last entity id it handed out.</summary>
 public record ChangeLog(RandomSequence? LastChangeId, int LastEntityId);
 
 /// <summary>
-/// The changes of one append to a timeline: change ids follow the timeline's last change id, and
-/// new entities take the ids after its last entity id. Append it with
-/// ITimelineService.AppendChangesAsync.
+/// The changes of one append (ITimelineService.AppendChangesAsync): change ids follow the
+/// timeline's last change id, new entities take the ids after its last entity id.
 /// </summary>
 public class ChangeSet
 {

@@ -4,9 +4,8 @@ using Newtonsoft.Json.Linq;
 namespace Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
 
 /// <summary>
-/// The values of one entity of a change log (activity, group, group list or folder), by camelCase
-/// field name. Serialized as a plain JSON object; date-like strings are kept as they were written,
-/// so a time interval keeps its offset.
+/// The values of one change log entity by camelCase field name, serialized as a JSON object whose
+/// date-like strings are read as written, so a time interval keeps its offset.
 /// </summary>
 [JsonConverter(typeof(EntityValuesJsonConverter))]
 public sealed class EntityValues

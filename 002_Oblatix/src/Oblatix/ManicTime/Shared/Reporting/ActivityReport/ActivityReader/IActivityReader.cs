@@ -43,7 +43,7 @@ public abstract record GetActivitiesQuery
 /// </summary>
 public record GetUpdatesQuery(string TimelineKey, RandomSequence UpdatedAfter, RandomSequence UpdatedTo, DateTimeSeconds From, DateTimeSeconds To, bool IncludeReferencedEntities);
 
-/// <summary>Translate asks for translated names of built-in groups; this server stores none, so names are returned as stored.</summary>
+/// <summary>Translate asks for translated built-in group names; this server has none, so names come as stored.</summary>
 public record CreateActivityBatchOptions
 {
 	public static CreateActivityBatchOptions Default { get; } = new();
@@ -51,7 +51,7 @@ public record CreateActivityBatchOptions
 	public bool Translate { get; init; }
 }
 
-/// <summary>Translate asks for translated names of built-in groups; this server stores none, so names are returned as stored.</summary>
+/// <summary>As CreateActivityBatchOptions.</summary>
 public record GetUpdatesOptions
 {
 	public static GetUpdatesOptions Default { get; } = new();
@@ -61,20 +61,20 @@ public record GetUpdatesOptions
 
 public class ActivityReaderResult
 {
-	public IReadOnlyDictionary<int, ActivityReportActivity> Activities { get; init; } = new Dictionary<int, ActivityReportActivity>();
-	public IReadOnlyDictionary<int, ActivityReportGroup> Groups { get; init; } = new Dictionary<int, ActivityReportGroup>();
-	public IReadOnlyDictionary<int, ActivityReportGroupList> GroupLists { get; init; } = new Dictionary<int, ActivityReportGroupList>();
-	public IReadOnlyDictionary<int, ActivityReportFolder> Folders { get; init; } = new Dictionary<int, ActivityReportFolder>();
+	public Dictionary<int, ActivityReportActivity> Activities { get; init; } = new();
+	public Dictionary<int, ActivityReportGroup> Groups { get; init; } = new();
+	public Dictionary<int, ActivityReportGroupList> GroupLists { get; init; } = new();
+	public Dictionary<int, ActivityReportFolder> Folders { get; init; } = new();
 }
 
 public class ActivityReaderUpdatesResult
 {
-	public IReadOnlyDictionary<int, ActivityReportActivity> CreatedOrUpdatedActivities { get; init; } = new Dictionary<int, ActivityReportActivity>();
-	public IReadOnlyDictionary<int, ActivityReportGroup> CreatedOrUpdatedGroups { get; init; } = new Dictionary<int, ActivityReportGroup>();
-	public IReadOnlyDictionary<int, ActivityReportGroupList> CreatedOrUpdatedGroupLists { get; init; } = new Dictionary<int, ActivityReportGroupList>();
-	public IReadOnlyDictionary<int, ActivityReportFolder> CreatedOrUpdatedFolders { get; init; } = new Dictionary<int, ActivityReportFolder>();
-	public int[] DeletedActivityIds { get; init; } = Array.Empty<int>();
-	public int[] DeletedGroupIds { get; init; } = Array.Empty<int>();
-	public int[] DeletedGroupListIds { get; init; } = Array.Empty<int>();
-	public int[] DeletedFolderIds { get; init; } = Array.Empty<int>();
+	public Dictionary<int, ActivityReportActivity> CreatedOrUpdatedActivities { get; init; } = new();
+	public Dictionary<int, ActivityReportGroup> CreatedOrUpdatedGroups { get; init; } = new();
+	public Dictionary<int, ActivityReportGroupList> CreatedOrUpdatedGroupLists { get; init; } = new();
+	public Dictionary<int, ActivityReportFolder> CreatedOrUpdatedFolders { get; init; } = new();
+	public int[] DeletedActivityIds { get; init; } = [];
+	public int[] DeletedGroupIds { get; init; } = [];
+	public int[] DeletedGroupListIds { get; init; } = [];
+	public int[] DeletedFolderIds { get; init; } = [];
 }

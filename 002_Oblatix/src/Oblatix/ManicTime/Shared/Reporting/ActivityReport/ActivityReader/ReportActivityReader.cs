@@ -5,8 +5,8 @@ using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
 namespace Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
 
 /// <summary>
-/// Reads activities from the reports of the timelines' publish keys. Activity times are compared
-/// as local times, so an activity that runs 09:00-10:00 at its own offset lies in 09:00-10:00.
+/// Reads activities from the reports of the timelines' publish keys, comparing times as local
+/// times: an activity of 09:00-10:00 at its own offset lies in 09:00-10:00.
 /// </summary>
 public class ReportActivityReader : IActivityReader
 {
@@ -33,18 +33,18 @@ public class ReportActivityReader : IActivityReader
 
 	public async Task<ActivityReaderResult> GetBatchAsync(GetActivitiesQuery query, CreateActivityBatchOptions options, CancellationToken cancellationToken)
 	{
-		var result = new Collector();
+		var result = new ActivityReaderResult();
 		foreach (var timelineKey in GetTimelineKeys(query))
 		{
 			var reader = await GetReportReaderAsync(timelineKey, cancellationToken).ConfigureAwait(false);
 			foreach (var activity in reader.Select(query))
 			{
 				result.Activities[activity.ActivityId] = activity;
-				result.AddReferences(activity, reader);
+				AddReferences(result, activity, reader);
 			}
 		}
 
-		return new ActivityReaderResult { Activities = result.Activities, Groups = result.Groups, GroupLists = result.GroupLists, Folders = result.Folders };
+		return result;
 	}
 
 	public async Task<ActivityReaderUpdatesResult> GetUpdatesAsync(GetUpdatesQuery query, GetUpdatesOptions options, CancellationToken cancellationToken)
@@ -54,34 +54,30 @@ public class ReportActivityReader : IActivityReader
 			.Where(e => e.ChangeId.Sequence > query.UpdatedAfter.Sequence && e.ChangeId.Sequence <= query.UpdatedTo.Sequence)
 			.ToArray();
 
-		var result = new Collector();
+		var result = new ActivityReaderResult();
 		foreach (var entity in changed.Where(e => !e.IsDeleted))
 		{
+			var id = entity.EntityId;
 			switch (entity.EntityType)
 			{
-				case ChangeEntityTypes.Activity:
-					var activity = reader.Activity(entity);
-					if (activity.StartTime.DateTime < query.To.DateTime && activity.EndTime.DateTime > query.From.DateTime)
-					{
-						result.Activities[activity.ActivityId] = activity;
-					}
-
+				case ChangeEntityTypes.Activity when reader.Activity(entity) is var a && a.StartTime.DateTime < query.To.DateTime && a.EndTime.DateTime > query.From.DateTime:
+					result.Activities[id] = a;
 					break;
 				case ChangeEntityTypes.Group:
-					result.Groups[entity.EntityId] = reader.Group(entity.EntityId)!;
+					result.Groups[id] = reader.Group(id)!;
 					break;
 				case ChangeEntityTypes.GroupList:
-					result.GroupLists[entity.EntityId] = reader.GroupList(entity.EntityId)!;
+					result.GroupLists[id] = reader.GroupList(id)!;
 					break;
 				case ChangeEntityTypes.Folder:
-					result.Folders[entity.EntityId] = reader.Folder(entity.EntityId)!;
+					result.Folders[id] = reader.Folder(id)!;
 					break;
 			}
 		}
 
 		if (query.IncludeReferencedEntities)
 		{
-			result.Activities.Values.ToList().ForEach(a => result.AddReferences(a, reader));
+			result.Activities.Values.ToList().ForEach(a => AddReferences(result, a, reader));
 		}
 
 		int[] Deleted(string entityType, Func<int, bool> isLive) =>
@@ -117,38 +113,22 @@ public class ReportActivityReader : IActivityReader
 		return new ReportReader(timelineKey, entities);
 	}
 
-	/// <summary>The entities of one result, by id.</summary>
-	private sealed class Collector
+	/// <summary>Adds the activity's group, group list, the list's groups and the groups' folders.</summary>
+	private static void AddReferences(ActivityReaderResult result, ActivityReportActivity activity, ReportReader reader)
 	{
-		public Dictionary<int, ActivityReportActivity> Activities { get; } = new();
-		public Dictionary<int, ActivityReportGroup> Groups { get; } = new();
-		public Dictionary<int, ActivityReportGroupList> GroupLists { get; } = new();
-		public Dictionary<int, ActivityReportFolder> Folders { get; } = new();
-
-		/// <summary>Adds the activity's group, group list, the list's groups and the groups' folders.</summary>
-		public void AddReferences(ActivityReportActivity activity, ReportReader reader)
+		var groupIds = (activity.GroupList?.GroupIds ?? []).Append(activity.GroupId);
+		foreach (var group in groupIds.Select(id => reader.Group(id)).OfType<ActivityReportGroup>())
 		{
-			AddGroup(activity.Group);
-			if (activity.GroupList != null)
+			result.Groups[group.GroupId] = group;
+			if (group.Folder != null)
 			{
-				GroupLists[activity.GroupList.GroupListId] = activity.GroupList;
-				foreach (var groupId in activity.GroupList.GroupIds)
-				{
-					AddGroup(reader.Group(groupId));
-				}
+				result.Folders[group.Folder.FolderId] = group.Folder;
 			}
 		}
 
-		private void AddGroup(ActivityReportGroup? group)
+		if (activity.GroupList != null)
 		{
-			if (group != null)
-			{
-				Groups[group.GroupId] = group;
-				if (group.Folder != null)
-				{
-					Folders[group.Folder.FolderId] = group.Folder;
-				}
-			}
+			result.GroupLists[activity.GroupList.GroupListId] = activity.GroupList;
 		}
 	}
 
@@ -229,7 +209,7 @@ public class ReportActivityReader : IActivityReader
 		public ActivityReportGroupList? GroupList(int? groupListId)
 		{
 			return Get(_groupLists, ChangeEntityTypes.GroupList, groupListId, (id, values) =>
-				new ActivityReportGroupList { GroupListId = id, GroupIds = values.Get<int[]>("groupIds") ?? Array.Empty<int>(), Values = values });
+				new ActivityReportGroupList { GroupListId = id, GroupIds = values.Get<int[]>("groupIds") ?? [], Values = values });
 		}
 
 		public ActivityReportFolder? Folder(int? folderId)

@@ -15,13 +15,6 @@ public static class ChangeLogSchemas
 	public static ChangeLogSchema Tag { get; } = Create("ManicTime/Tags");
 	public static ChangeLogSchema AutoTag { get; } = Create("ManicTime/AutoTags");
 
-	private static readonly ChangeLogSchema[] All = { Application, Document, ComputerUsage, Tag, AutoTag };
-
-	/// <summary>The built-in schema of that name (case-insensitive), or a version 1 schema of that name.</summary>
-	public static ChangeLogSchema Get(string name)
-	{
-		return All.FirstOrDefault(s => string.Equals(s.Type.Name, name, StringComparison.OrdinalIgnoreCase)) ?? Create(name);
-	}
-
-	private static ChangeLogSchema Create(string name) => new(new ChangeLogSchemaType(name, "1"));
+	/// <summary>A version 1 schema of that name.</summary>
+	public static ChangeLogSchema Create(string name) => new(new ChangeLogSchemaType(name, "1"));
 }
