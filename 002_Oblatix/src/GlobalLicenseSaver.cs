@@ -14,8 +14,8 @@ internal class GlobalLicenseSaver {
     }
 
     public async Task SaveLicenseAsync(ValueRange license, CancellationToken cancellationToken = default) {
-        // Only range licenses are checked; other kinds are saved as they are.
-        if (license.Kind == ValueRangeKind.Range) {
+        // Only assigned (keyed) licenses are checked; a trial is saved as it is.
+        if (license.Kind == RangeKind.Assigned) {
             DateFilterOptions? dateFilterOptions = licenseDataProvider.GetDateFilterOptions(license.Start, license.End);
             // A range the license data provider cannot turn into date filter options is rejected
             // and nothing is saved.

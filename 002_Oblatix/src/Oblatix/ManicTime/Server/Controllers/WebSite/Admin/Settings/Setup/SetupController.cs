@@ -88,7 +88,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
 
                 if (!updateClientPassword)
                 {
-                    var deploymentFile = globalAppSettings.GetDeploymentFile();
+                    var deploymentFile = globalAppSettings.GetDeploymentContent();
                     deploymentFile.SucceedIfNonNull(exceptUnauthorizedForModifyFile: false);
                     clientPassword = deploymentFile?.Server?.Password;
                 }
@@ -154,7 +154,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
                     {
                         server.Username = model.ClientUsername.Trim();
                         var existingUsers = await _userDatabase.GetAsync(UserDatabaseQuery.All
-                            .WithUserTypeAndKey("ManicTime", model.ClientUsername.ToLower()), CancellationToken.None);
+                            .WithUserTypeAndKey("ManicTime", server.Username.ToLower()), CancellationToken.None);
                         var existingUser = existingUsers.SingleOrDefault(a => a.LockSecret == null);
                         server.AccessToken = existingUser?.Token;
                     }

@@ -1,0 +1,17 @@
+namespace Oblatix.ManicTime.Shared.Helpers;
+
+public static class StringExtensions
+{
+	public static bool EqualsIgnoringCase(this string? value, string? other)
+	{
+		return string.Equals(value, other, StringComparison.OrdinalIgnoreCase);
+	}
+
+	/// <summary>
+	/// Splits at "\r\n", "\n" and "\r".
+	/// </summary>
+	public static IEnumerable<string> SplitIntoLines(this string value, StringSplitOptions options)
+	{
+		return value.Split(new[] { "\r\n", "\n", "\r" }, options);
+	}
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.Http;
+
+public static class MediaTypes
+{
+	public const string ApplicationJson = "application/json";
+	public const string ApplicationXml = "application/xml";
+}
