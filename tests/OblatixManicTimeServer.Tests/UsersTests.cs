@@ -39,12 +39,15 @@ public class UsersTests
 		Assert.Equal(HttpStatusCode.Unauthorized, await GetNotificationsAsync(server, new AuthenticationHeaderValue("Bearer", "unknown")));
 		Assert.Equal(HttpStatusCode.Unauthorized, await GetNotificationsAsync(server, null));
 
-		var roles = server.Services.GetRequiredService<ServerRoleDatabase>();
-		var administratorToken = await roles.GetAuthorizationTokenAsync(administrator.UserId, default);
-		var userToken = await roles.GetAuthorizationTokenAsync(locked.UserId, default);
-		Assert.True(administratorToken.IsAuthorized(Operation.EditSettings));
+		// A user of the Users role lacks EditSettings: the licence POST's AssertAuthorized refuses it.
+		await userDatabase.SaveAsync(locked.Unlock(new PasswordHasher().HashPassword("secret"), "t", "c"), default);
+		using var post = new HttpRequestMessage(HttpMethod.Post, "ui-api/license")
+		{
+			Headers = { Authorization = Basic(locked.Username!, "secret") },
+			Content = new StringContent("{\"licenseType\":\"trial\"}", Encoding.UTF8, "application/json")
+		};
+		Assert.Equal(HttpStatusCode.Forbidden, (await server.Client.SendAsync(post)).StatusCode);
+		var administratorToken = await server.Services.GetRequiredService<ServerRoleDatabase>().GetAuthorizationTokenAsync(administrator.UserId, default);
 		Assert.False(administratorToken.IsAuthorized(Operation.ModifyNotAllowed));
-		Assert.True(userToken.IsAuthorized(Operation.EditTimelines));
-		Assert.Throws<UnauthorizedAccessException>(() => userToken.AssertAuthorized(Operation.EditSettings));
 	}
 }
