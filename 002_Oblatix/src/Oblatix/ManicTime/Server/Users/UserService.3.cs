@@ -2,7 +2,6 @@
 
 using Oblatix.ManicTime.Server.AppSettings;
 using Oblatix.ManicTime.Server.Authentication.Ldap;
-using Oblatix.ManicTime.Server.Authentication.Sharepoint;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;

@@ -5,10 +5,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Access;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Security;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
 

@@ -6,14 +6,14 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-    public async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>> GetAllowedOperations(IEnumerable<ServerUser> users, int currentUserId, CancellationToken cancellationToken)
+    public async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>> GetAllowedOperationsAsync(IEnumerable<ServerUser> users, int currentUserId, CancellationToken cancellationToken)
     {
         string userType = _globalAppSettings.GetSnapshot().AuthenticationType();
         // Computed once and shared by every user's operation set, so all entries reflect the same
         // licence state.
         bool isAbleToContinue = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
         var usersOperatinBuilder = new UsersAllowedOperationsBuilder(new UserAllowedOperationsBuilder(userType, currentUserId, isAbleToContinue));
-        return users.ToDictionary(a => a.UserId, a => usersOperatinBuilder.BuildAllowedOperations(a.UserId));
+        return users.ToDictionary(a => a.UserId, a => usersOperatinBuilder.GetAllowedOperations(a));
     }
 
     public async Task<ServerUser?> GetAsync(IUserSource userSource, CancellationToken cancellationToken)

@@ -16,22 +16,6 @@ namespace Oblatix.ManicTime.Server.Users
 {
 	public partial class UserService : IUserService
 	{
-		public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
-		{
-			using var _p = Profiler.Task(nameof(UserService) + "." + nameof(GetOrCreateUsersAsync));
-
-			var users = new List<ServerUser>();
-			// Users are handled one at a time, in input order. A failure stops the batch, but
-			// users created before it stay created.
-			foreach (var user in userSources)
-			{
-				var result = await GetOrCreateUserAsync(user, cancellationToken).ConfigureAwait(false);
-				users.Add(result.ServerUser);
-			}
-
-			return users.ToArray();
-		}
-
 		public async Task<ServerUser?> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
 		{
 			using var _p = Profiler.Task(nameof(UserService) + "." + nameof(LockUserAsync));

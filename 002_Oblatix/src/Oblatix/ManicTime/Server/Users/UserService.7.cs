@@ -2,24 +2,16 @@ using System.Diagnostics.CodeAnalysis;
 using System.Security.Principal;
 using Oblatix.ManicTime.Server.Configuration;
 using Oblatix.ManicTime.Server.Controllers;
-using Oblatix.ManicTime.Server.JsonTraits;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
-using Oblatix.ManicTime.Server.Mails;
 using Oblatix.ManicTime.Server.Tasks;
 using Oblatix.ManicTime.Server.Users.Commands.RequestPasswordReset;
 using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.AccessControl.UserPermissions;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Branding;
-using Oblatix.ManicTime.Shared.Digests;
 using Oblatix.ManicTime.Shared.Extensions;
-using Oblatix.ManicTime.Shared.LeaveOfAbsence.DayPartLabels;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Serialization;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
 using Oblatix.ManicTime.Shared.Users.AccountPage;
-using Oblatix.ManicTime.Timeline.Import;
 using MimeKit;
 #nullable enable
 

@@ -1,10 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using Oblatix.ManicTime.Server.Security;
-using Oblatix.ManicTime.Shared.Configuration;
 using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.Messaging.Mail;
-using Oblatix.ManicTime.Shared.Paginations;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 
@@ -23,7 +20,7 @@ public partial class UserService : IUserService
         foreach (var username in duplicateUsers)
         {
             var windowsUser = _globalAppSettings.GetSnapshot().AuthenticationType() == "Windows"? _windowsUserFinder.Find(username.Key): null;
-            var activeUser = windowsUser != null ? username.Value.SingleOrDefault(x => x.UserId == windowsUser.UserId) ?? username.Value[0] : username.Value[0];
+            var activeUser = windowsUser != null ? username.Value.SingleOrDefault(x => x.UserKey == windowsUser.UserKey) ?? username.Value[0] : username.Value[0];
 
             // If we found match, rename all users that are not the matched one.
             // If we did not have a match, just rename all users but the first one.
