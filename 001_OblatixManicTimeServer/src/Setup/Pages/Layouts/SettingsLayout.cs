@@ -3,6 +3,7 @@ using Oblatix.ManicTime.Backup;
 using Oblatix.ManicTime.Server.Setup.DatabaseConnectionHandling;
 using Oblatix.ManicTime.Server.TranslationServices;
 using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Extensions;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;

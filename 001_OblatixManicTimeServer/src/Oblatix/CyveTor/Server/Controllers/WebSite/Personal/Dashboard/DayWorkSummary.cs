@@ -3,6 +3,7 @@ using Oblatix.ManicTime.Server.Reporting.ReportQueries.Work;
 using Oblatix.ManicTime.Server.WorkFreeDays;
 using Oblatix.ManicTime.Shared.Dtos.Work;
 using Oblatix.ManicTime.Shared.Extensions;
+using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Intervals;
 using Oblatix.ManicTime.Shared.Time;
 using System;
