@@ -1,0 +1,32 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace Oblatix.ManicTime.Shared.Tags;
+
+/// <summary>
+/// Tag combinations as written by users: tags separated by commas, e.g. "Project A, Billable".
+/// </summary>
+public static class TagUtil
+{
+	/// <summary>The tags of a combination, trimmed, in their order; empty ones are left out.</summary>
+	public static string[] GetTags(string tagCombination)
+	{
+		return tagCombination.Split(',').Select(t => t.Trim()).Where(t => t.Length > 0).ToArray();
+	}
+
+	/// <summary>
+	/// True when the combination has at least one tag, no empty tag (e.g. "a,,b" or "a,") and no
+	/// control character.
+	/// </summary>
+	public static bool IsValidTagCombinationStrict([NotNullWhen(true)] string? tagCombination)
+	{
+		return tagCombination != null
+			&& !tagCombination.Any(char.IsControl)
+			&& tagCombination.Split(',').All(t => t.Trim().Length > 0);
+	}
+
+	/// <summary>The key of a combination: its tags trimmed and lower-cased, e.g. " A ,b" gives "a, b".</summary>
+	public static string GetTagCombinationDisplayKeyFromName(string tagCombination)
+	{
+		return string.Join(", ", GetTags(tagCombination)).ToLowerInvariant();
+	}
+}
