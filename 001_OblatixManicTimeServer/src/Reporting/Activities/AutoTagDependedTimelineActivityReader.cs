@@ -29,7 +29,7 @@ public class AutoTagDependedTimelineActivityReader
 	/// An external source failure is logged and ends the sequence empty instead of throwing, so one
 	/// broken source does not stop tagging of other timelines.
 	/// </summary>
-	public async IAsyncEnumerable<IAutoTagSourceActivity> GetActivitiesAsync(Timeline timeline, DateTimeSeconds fromTime, DateTimeSeconds toTime, string cacheId,
+	public async IAsyncEnumerable<IAutoTagSourceActivity> GetActivitiesAsync(Timeline timeline, DateTimeSeconds fromTime, DateTimeSeconds toTime, string? cacheId,
 		[EnumeratorCancellation] CancellationToken cancellationToken = default)
 	{
 		if (timeline.Source == null)

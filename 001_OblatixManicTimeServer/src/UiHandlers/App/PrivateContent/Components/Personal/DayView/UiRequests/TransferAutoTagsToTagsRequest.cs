@@ -49,6 +49,8 @@ public class TransferAutoTagsToTagsRequestHandler : IRequestHandler<TransferAuto
 	}
 	public async Task<Unit> Handle(TransferAutoTagsToTagsRequest request, CancellationToken cancellationToken)
 	{
+		// Parsed case-insensitively; an unknown mode throws before anything is saved.
+		var tagMode = Enum.TryParse<TagMode>(request.TagMode, true, out var mode) && Enum.IsDefined(mode) ? mode : throw new Shared.OperationValidationException($"Unknown tag mode {request.TagMode}.");
 		var user = await _tagEditingUserHelper.GetUserForTagEditingAsync(request.UserId, cancellationToken).ConfigureAwait(false);
 		var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
 
@@ -65,8 +67,6 @@ public class TransferAutoTagsToTagsRequestHandler : IRequestHandler<TransferAuto
 		// Created on demand so a first transfer works for users with no tag timeline yet.
 		var tagTimeline = await _serverTagTimelineService.EnsureServerTagTimelineCreatedForUserAsync(user, cancellationToken).ConfigureAwait(false);
 
-		// Parsed case-insensitively; an unknown mode throws before anything is saved.
-		var tagMode = Enum.Parse<TagMode>(request.TagMode, true);
 		await _tagService.SaveAsync(tagTimeline, activitiesToSave, tagMode,
 			user.UserId == _userAccessor.User.UserId ? null : user.Username, cancellationToken).ConfigureAwait(false);
 
