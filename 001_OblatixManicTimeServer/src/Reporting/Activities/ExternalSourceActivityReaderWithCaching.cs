@@ -18,7 +18,7 @@ public class ExternalSourceActivityReaderWithCaching
 		_reader = new ActivityReaderWithCaching<ExternalSourceActivityReaderResult>(externalSourceActivityReader.GetActivitiesAsync);
 	}
 
-	public async Task<ExternalSourceActivityReaderResult> GetActivitiesAsync(Timeline timeline, DateTimeSeconds fromTime, DateTimeSeconds toTime, string? cacheId,
+	public async Task<ExternalSourceActivityReaderResult> GetActivitiesAsync(Timeline timeline, DateTimeSeconds fromTime, DateTimeSeconds toTime, string cacheId,
 		CancellationToken cancellationToken = default)
 	{
 		ExternalSourceActivityReaderResult value = await _reader.GetActivitiesAsync(timeline, fromTime, toTime, cacheId, cancellationToken);

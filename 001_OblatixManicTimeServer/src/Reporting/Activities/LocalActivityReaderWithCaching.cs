@@ -18,7 +18,7 @@ public class LocalActivityReaderWithCaching
 		_reader = new ActivityReaderWithCaching<ActivityReportActivity[]>(localActivityReader.GetActivitiesAsync);
 	}
 
-	public async Task<ActivityReportActivity[]> GetActivitiesAsync(Timeline timeline, DateTimeSeconds fromTime, DateTimeSeconds toTime, string? cacheId,
+	public async Task<ActivityReportActivity[]> GetActivitiesAsync(Timeline timeline, DateTimeSeconds fromTime, DateTimeSeconds toTime, string cacheId,
 		CancellationToken cancellationToken = default)
 	{
 		ActivityReportActivity[] value = await _reader.GetActivitiesAsync(timeline, fromTime, toTime, cacheId, cancellationToken);
