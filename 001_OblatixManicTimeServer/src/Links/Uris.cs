@@ -9,7 +9,6 @@ public interface IUris
 {
 	string Activities(string timelineKey);
 
-	/// <summary>The incremental read of the range after that change log position.</summary>
 	string UpdatedActivities(string timelineKey, DateTime fromTime, DateTime toTime, RandomSequence updatedAfter);
 }
 

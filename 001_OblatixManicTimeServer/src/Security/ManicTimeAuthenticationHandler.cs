@@ -5,6 +5,7 @@ using System.Text.Encodings.Web;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.Extensions.Options;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Security;
@@ -21,14 +22,16 @@ public class ManicTimeAuthenticationHandler : AuthenticationHandler<Authenticati
 	private readonly IUserDatabase _userDatabase;
 	private readonly PasswordHasher _passwordHasher;
 	private readonly ServerRoleDatabase _serverRoleDatabase;
+	private readonly ServerTagTimelineService _serverTagTimelineService;
 
 	public ManicTimeAuthenticationHandler(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder,
-		IUserDatabase userDatabase, PasswordHasher passwordHasher, ServerRoleDatabase serverRoleDatabase)
+		IUserDatabase userDatabase, PasswordHasher passwordHasher, ServerRoleDatabase serverRoleDatabase, ServerTagTimelineService serverTagTimelineService)
 		: base(options, logger, encoder)
 	{
 		_userDatabase = userDatabase;
 		_passwordHasher = passwordHasher;
 		_serverRoleDatabase = serverRoleDatabase;
+		_serverTagTimelineService = serverTagTimelineService;
 	}
 
 	protected override async Task<AuthenticateResult> HandleAuthenticateAsync()
@@ -47,6 +50,8 @@ public class ManicTimeAuthenticationHandler : AuthenticationHandler<Authenticati
 			return AuthenticateResult.Fail("Invalid credentials.");
 
 		Context.Items[typeof(ServerUser)] = user;
+		// A user gets the server tag timeline, where the V3 API writes their tags, at the first sign-in.
+		await _serverTagTimelineService.EnsureServerTagTimelineCreatedForUserAsync(user, Context.RequestAborted).ConfigureAwait(false);
 		Context.Items[typeof(AuthorizationToken)] = await _serverRoleDatabase.GetAuthorizationTokenAsync(user.UserId, Context.RequestAborted).ConfigureAwait(false);
 		var identity = new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, user.UserId.ToString()), new Claim(ClaimTypes.Name, user.Username ?? "") }, SchemeName);
 		return AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), SchemeName));

@@ -6,10 +6,7 @@ using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.ServerTagging;
 
-/// <summary>
-/// Each user's server tag timeline: a Tags timeline whose home is the server, written only through
-/// TagService (the V3 API, auto tag transfer, merges). A user has at most one.
-/// </summary>
+/// <summary>Each user's server tag timeline: the user's one Tags timeline whose home is the server.</summary>
 public class ServerTagTimelineService
 {
 	private readonly ITimelineService _timelineService;
@@ -22,7 +19,7 @@ public class ServerTagTimelineService
 
 	public bool IsServerTagTimeline(Timeline timeline)
 	{
-		return timeline.Schema.Type.Name == ChangeLogSchemas.Tag.Type.Name && timeline.EnvironmentId == TimelineEnvironment.Server.EnvironmentId && timeline.Source == null;
+		return timeline.Schema.Type.Name == ChangeLogSchemas.Tag.Type.Name && timeline.EnvironmentId == TimelineEnvironment.Server.EnvironmentId;
 	}
 
 	public async Task<Timeline?> GetServerTagTimelineAsync(int userId, CancellationToken cancellationToken)
@@ -33,12 +30,6 @@ public class ServerTagTimelineService
 	/// <summary>The user's server tag timeline, created with an empty change log when the user has none.</summary>
 	public async Task<Timeline> EnsureServerTagTimelineCreatedForUserAsync(ServerUser user, CancellationToken cancellationToken)
 	{
-		var timeline = await GetServerTagTimelineAsync(user.UserId, cancellationToken).ConfigureAwait(false);
-		if (timeline != null)
-		{
-			return timeline;
-		}
-
 		using (await _createLock.LockAsync(cancellationToken).ConfigureAwait(false))
 		{
 			return await GetServerTagTimelineAsync(user.UserId, cancellationToken).ConfigureAwait(false)

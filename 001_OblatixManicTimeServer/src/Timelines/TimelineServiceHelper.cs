@@ -11,7 +11,8 @@ public enum TimelineAccessType
 
 /// <summary>
 /// Decides the signed-in user's access to a timeline: the owner may read and edit its content;
-/// others may read with ViewTimelines and edit content with EditContent.
+/// others may read with ViewTimelines and edit content with EditContent only as administrators
+/// (EditSettings), since the Users role grants every user those operations for their own timelines.
 /// </summary>
 public class TimelineServiceHelper
 {
@@ -34,7 +35,8 @@ public class TimelineServiceHelper
 	{
 		var operation = accessType == TimelineAccessType.Read ? Operation.ViewTimelines : Operation.EditContent;
 
-		return Task.FromResult(ownerId == _userAccessor.User.UserId || _authorizationTokenAccessor.Token.IsAuthorized(operation));
+		var token = _authorizationTokenAccessor.Token;
+		return Task.FromResult(ownerId == _userAccessor.User.UserId || (token.IsAuthorized(operation) && token.IsAuthorized(Operation.EditSettings)));
 	}
 
 	/// <summary>Throws UnauthorizedAccessException (403) without that access.</summary>

@@ -1,5 +1,6 @@
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.StartupServices;
@@ -18,15 +19,17 @@ public class AdministratorStartupService : IStartupService
 	private readonly ServerRoleDatabase _serverRoleDatabase;
 	private readonly PasswordHasher _passwordHasher;
 	private readonly TokenGenerator _tokenGenerator;
+	private readonly ServerTagTimelineService _serverTagTimelineService;
 
 	public AdministratorStartupService(GlobalAppSettings appSettings, IUserDatabase userDatabase, ServerRoleDatabase serverRoleDatabase,
-		PasswordHasher passwordHasher, TokenGenerator tokenGenerator)
+		PasswordHasher passwordHasher, TokenGenerator tokenGenerator, ServerTagTimelineService serverTagTimelineService)
 	{
 		_appSettings = appSettings;
 		_userDatabase = userDatabase;
 		_serverRoleDatabase = serverRoleDatabase;
 		_passwordHasher = passwordHasher;
 		_tokenGenerator = tokenGenerator;
+		_serverTagTimelineService = serverTagTimelineService;
 	}
 
 	public async Task StartAsync(CancellationToken cancellationToken)
@@ -48,6 +51,7 @@ public class AdministratorStartupService : IStartupService
 			_passwordHasher.HashPassword(password), TripleDesCipher.Encrypt(_tokenGenerator.Generate()),
 			TripleDesCipher.Encrypt(_tokenGenerator.Generate()), null, 0), cancellationToken).ConfigureAwait(false);
 		await _serverRoleDatabase.AddUserToRoleAsync(ServerRoleDatabase.Administrators, administrator.UserId, cancellationToken).ConfigureAwait(false);
+		await _serverTagTimelineService.EnsureServerTagTimelineCreatedForUserAsync(administrator, cancellationToken).ConfigureAwait(false);
 		ApplicationLog.WriteInfo("Administrator {0} created.", username);
 	}
 

@@ -18,6 +18,7 @@ public class ExceptionFilter : IExceptionFilter
 			ValidationException or OperationValidationException => StatusCodes.Status400BadRequest,
 			ConcurrencyException => StatusCodes.Status409Conflict,
 			UnauthorizedAccessException => StatusCodes.Status403Forbidden,
+			TimeoutException => StatusCodes.Status503ServiceUnavailable,
 			_ => null
 		};
 		if (statusCode == null)

@@ -3,21 +3,20 @@ using Microsoft.AspNetCore.Mvc.ActionConstraints;
 namespace Oblatix.ManicTime.Server.Controllers.Api;
 
 /// <summary>
-/// Selects the action for requests of that API version: those whose Accept or Content-Type names
-/// its media type (e.g. application/vnd.manictime.v3+json), and those that name no versioned
-/// media type at all.
+/// Selects the action for requests whose Accept or Content-Type names its media type (e.g.
+/// application/vnd.manictime.v3+json) or no versioned media type.
 /// </summary>
 [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method)]
 public class ApiVersionAttribute : Attribute, IActionConstraint
 {
 	private const string MediaTypePrefix = "application/vnd.manictime.v";
 
+	private readonly string _mediaType;
+
 	public ApiVersionAttribute(int version)
 	{
-		MediaType = MediaTypePrefix + version + "+json";
+		_mediaType = MediaTypePrefix + version + "+json";
 	}
-
-	public string MediaType { get; }
 
 	public int Order => 0;
 
@@ -30,6 +29,6 @@ public class ApiVersionAttribute : Attribute, IActionConstraint
 			.Where(m => m.StartsWith(MediaTypePrefix, StringComparison.OrdinalIgnoreCase))
 			.ToArray();
 
-		return versioned.Length == 0 || versioned.Contains(MediaType, StringComparer.OrdinalIgnoreCase);
+		return versioned.Length == 0 || versioned.Contains(_mediaType, StringComparer.OrdinalIgnoreCase);
 	}
 }

@@ -1,9 +1,8 @@
 namespace Oblatix.ManicTime.Server.Resources.V3;
 
 /// <summary>
-/// The body of a tag activity create, update or delete: {"expectedLastChangeId": "…", "values":
-/// {"name": "a, b", "notes": "…", "timeInterval": {"start": "…+02:00", "duration": 3600}}}.
-/// ExpectedLastChangeId, when given, must be the timeline's last change id.
+/// The body of a tag activity edit; ExpectedLastChangeId, when given, must be the timeline's last
+/// change id. Duration is in seconds.
 /// </summary>
 public class V3TagActivitySaveResource
 {
@@ -20,7 +19,6 @@ public class V3TagActivitySaveResource
 		public TimeIntervalResource? TimeInterval { get; set; }
 	}
 
-	/// <summary>Duration in seconds.</summary>
 	public class TimeIntervalResource
 	{
 		public DateTimeOffset? Start { get; set; }

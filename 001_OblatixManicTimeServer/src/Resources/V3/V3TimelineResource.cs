@@ -10,23 +10,10 @@ namespace Oblatix.ManicTime.Server.Resources.V3;
 /// entities are up to date with; a client sends it back as updatedAfterTimestamp to get only
 /// later changes. LastChangeId is what it sends as expectedLastChangeId with an edit.
 /// </summary>
-public class V3TimelineResource
+public record V3TimelineResource(string TimelineKey, string PublishKey, V3TimelineResource.OwnerResource Owner, V3TimelineResource.SchemaResource Schema,
+	TimelineEnvironment? HomeEnvironment, string DeviceDisplayName, string? LastChangeId, string? Timestamp, string? UpdateState, bool IsServerTagTimeline,
+	bool HasEditContentAccess, V3TimelinePropertyResource[] Properties, V3TimelineResource.LinkResource[] Links, V3EntityResource[] Entities)
 {
-	public string TimelineKey { get; init; } = "";
-	public string PublishKey { get; init; } = "";
-	public OwnerResource Owner { get; init; } = null!;
-	public SchemaResource Schema { get; init; } = null!;
-	public TimelineEnvironment? HomeEnvironment { get; init; }
-	public string DeviceDisplayName { get; init; } = "";
-	public string? LastChangeId { get; init; }
-	public string? Timestamp { get; init; }
-	public string? UpdateState { get; init; }
-	public bool IsServerTagTimeline { get; init; }
-	public bool HasEditContentAccess { get; init; }
-	public V3TimelinePropertyResource[] Properties { get; init; } = Array.Empty<V3TimelinePropertyResource>();
-	public LinkResource[] Links { get; init; } = Array.Empty<LinkResource>();
-	public V3EntityResource[] Entities { get; init; } = Array.Empty<V3EntityResource>();
-
 	public record OwnerResource(string? Username, string DisplayName);
 
 	public record SchemaResource(string Name, string Version, string? BaseSchema);
@@ -43,22 +30,10 @@ public class V3TimelineResource
 			links.Add(new("manictime/updatedactivities", uris.UpdatedActivities(timeline.TimelineKey, fromTime.Value, toTime.Value, reportSubscriptionPosition)));
 		}
 
-		return new V3TimelineResource
-		{
-			TimelineKey = timeline.TimelineKey,
-			PublishKey = timeline.PublishKey,
-			Owner = new(owner.Username, owner.DisplayName),
-			Schema = new(timeline.Schema.Type.Name, timeline.Schema.Type.Version, timeline.Schema.BaseType?.Name),
-			HomeEnvironment = timelineEnvironment,
-			DeviceDisplayName = timeline.GetDeviceDisplayName(timelineEnvironment),
-			LastChangeId = timeline.GetLastChangeId()?.Format(),
-			Timestamp = reportSubscriptionPosition?.Format(),
-			UpdateState = updateState,
-			IsServerTagTimeline = isServerTagTimeline,
-			HasEditContentAccess = hasEditContentAccess,
-			Properties = timeline.Properties.Values.Select(createProperty).OfType<V3TimelinePropertyResource>().ToArray(),
-			Links = links.ToArray(),
-			Entities = entities ?? Array.Empty<V3EntityResource>()
-		};
+		return new(timeline.TimelineKey, timeline.PublishKey, new(owner.Username, owner.DisplayName),
+			new(timeline.Schema.Type.Name, timeline.Schema.Type.Version, timeline.Schema.BaseType?.Name), timelineEnvironment,
+			timeline.GetDeviceDisplayName(timelineEnvironment), timeline.GetLastChangeId()?.Format(), reportSubscriptionPosition?.Format(), updateState,
+			isServerTagTimeline, hasEditContentAccess, timeline.Properties.Values.Select(createProperty).OfType<V3TimelinePropertyResource>().ToArray(),
+			links.ToArray(), entities ?? Array.Empty<V3EntityResource>());
 	}
 }

@@ -77,7 +77,7 @@ public class V3ActivitiesController : Controller
 
             // A null or empty timestamp is expected to parse to null, which selects a full read
             // below instead of an incremental one.
-            var updatedAfter = RandomSequence.Parse(updatedAfterTimestamp);
+            var updatedAfter = string.IsNullOrEmpty(updatedAfterTimestamp) ? null : RandomSequence.TryParse(updatedAfterTimestamp, out var position) ? position : throw new ValidationException("Invalid updatedAfterTimestamp.");
 
             // When lastCreated is given it takes precedence: fromTime, toTime and
             // updatedAfterTimestamp are then ignored.
@@ -109,7 +109,7 @@ public class V3ActivitiesController : Controller
                 // If the client is more than MaxChanges behind, it is refused so it falls back to
                 // a full read. Example: last change 5000, updatedAfter 3900, gap 1100 > 1000, so
                 // 403.
-                if (timeline.GetLastChangeId().Sequence - updatedAfter.Sequence > MaxChanges)
+                if ((timeline.GetLastChangeId()?.Sequence ?? 0) - updatedAfter.Sequence > MaxChanges)
                 {
                     return StatusCode(403, "Too many changes on server.");
                 }
@@ -158,9 +158,9 @@ public class V3ActivitiesController : Controller
         using var reader = new StreamReader(Request.Body); // use utf-8
 
         var contentString = await reader.ReadToEndAsync(CancellationToken.None);
-        var content = contentString.Length > 0 && Request.ContentType.IsAnyOf(StringComparer.OrdinalIgnoreCase, "application/json", "application/vnd.manictime.v3+json") ? JsonConvert.DeserializeObject<V3TagActivitySaveResource>(contentString) : null;
+        var content = contentString.Length > 0 && (Request.ContentType ?? "").Split(';')[0].Trim().IsAnyOf(StringComparer.OrdinalIgnoreCase, "application/json", "application/vnd.manictime.v3+json") ? JsonConvert.DeserializeObject<V3TagActivitySaveResource>(contentString) : null;
 
-        if (contentString.Length > 0 && !Request.ContentType.IsAnyOf(StringComparer.OrdinalIgnoreCase, "application/json", "application/vnd.manictime.v3+json"))
+        if (contentString.Length > 0 && !(Request.ContentType ?? "").Split(';')[0].Trim().IsAnyOf(StringComparer.OrdinalIgnoreCase, "application/json", "application/vnd.manictime.v3+json"))
         {
             return StatusCode(415, "Unsupported media type.");
         }
@@ -544,8 +544,8 @@ public class V3ActivitiesController : Controller
     }
 
     /// <summary>
-    /// Builds the response after an edit. The change timestamp serves as the new position for later
-    /// incremental reads.
+    /// Builds the response after an edit. The timeline's last change id serves as the new position
+    /// for later incremental reads.
     /// </summary>
     private async Task<V3TimelineResource> CreateEditTagResult(Timeline timelineAfterUpdate, TimelineEnvironment timelineEnvironment, ActivityReaderResult? activitiesAfterUpdate, CancellationToken cancellationToken)
     {
@@ -562,7 +562,7 @@ public class V3ActivitiesController : Controller
             GetResources(activitiesAfterUpdate ?? new ActivityReaderResult()),
             null,
             null,
-            timelineAfterUpdate.Timestamp,
+            timelineAfterUpdate.GetLastChangeId(),
             true,
             true
         );

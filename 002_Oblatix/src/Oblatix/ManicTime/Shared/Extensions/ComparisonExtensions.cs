@@ -2,7 +2,6 @@ namespace Oblatix.ManicTime.Shared.Extensions;
 
 public static class ComparisonExtensions
 {
-	/// <summary>True when the value equals one of the values by the comparer.</summary>
 	public static bool IsAnyOf<T>(this T value, IEqualityComparer<T> comparer, params T[] values)
 	{
 		return values.Any(v => comparer.Equals(value, v));

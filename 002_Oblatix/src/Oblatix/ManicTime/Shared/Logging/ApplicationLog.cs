@@ -24,6 +24,8 @@ public static class ApplicationLog
 
 	public static void WriteError(Exception ex) => Write("ERROR", ex.ToString());
 
+	public static void WriteError(string text) => Write("ERROR", text);
+
 	private static void Write(string level, string? text)
 	{
 		lock (SyncRoot)

@@ -8,6 +8,7 @@ using Oblatix.ManicTime.Shared.Tags;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
 using Oblatix.ManicTime.Shared.Timelines.Locking;
+using static Oblatix.ManicTime.Shared.Timelines.ChangeLogs.ChangeEntityTypes;
 
 namespace Oblatix.ManicTime.Shared.Tagging;
 
@@ -18,10 +19,9 @@ public record TagActivityToSave(int? ActivityId, string Name, string? Notes, Act
 public record TagEditResult(Timeline UpdatedTimeline, Change[] AddedChanges, ActivityReaderResult? ActivitiesAfterUpdate);
 
 /// <summary>
-/// Writes tag activities to a tag timeline's change log. A tag activity has name, notes,
-/// timeInterval, createdBy (when someone other than the owner edits) and groupListId: the list of
-/// one group per tag of its name (group values name and key, the lower-cased tag), shared by all
-/// activities with those tags. The caller holds the timeline's lock (TimelineLockService).
+/// Writes tag activities (name, notes, timeInterval, createdBy, groupListId) to a tag timeline's
+/// change log; the group list holds one group (name, key: the lower-cased tag) per tag. Callers
+/// hold the timeline's lock (TimelineLockService).
 /// </summary>
 public class TagService
 {
@@ -36,10 +36,7 @@ public class TagService
 		_activityReader = activityReader;
 	}
 
-	/// <summary>
-	/// Creates the activity (activityId null) or replaces its values; each further interval
-	/// becomes a new activity with the same values. Other activities stay as they are.
-	/// </summary>
+	/// <summary>Creates the activity (activityId null) or replaces its values; further intervals become new activities.</summary>
 	public Task<TagEditResult> SaveTagActivityAsync(Timeline timeline, Report? report, ActivityReaderResult existing, int? activityId, string name, string? notes,
 		ActivityTimeInterval?[] timeIntervals, string? createdBy, CancellationToken cancellationToken)
 	{
@@ -57,9 +54,9 @@ public class TagService
 	{
 		var entities = await _activityReportDatabase.EntityReportDatabase.GetEntitiesAsync(timeline.PublishKey, cancellationToken).ConfigureAwait(false);
 		var changes = new ChangeSet(timeline);
-		if (entities.GetLive(ChangeEntityTypes.Activity, activityId) != null)
+		if (entities.GetLive(Activity, activityId) != null)
 		{
-			changes.Delete(ChangeEntityTypes.Activity, activityId, createdBy);
+			changes.Delete(Activity, activityId, createdBy);
 		}
 
 		return await AppendAsync(changes, cancellationToken).ConfigureAwait(false);
@@ -75,25 +72,25 @@ public class TagService
 		var entities = await _activityReportDatabase.EntityReportDatabase.GetEntitiesAsync(timeline.PublishKey, cancellationToken).ConfigureAwait(false);
 		var changes = new ChangeSet(timeline);
 		var toSave = activities.Where(a => a.TimeInterval != null).ToArray();
-
 		if (tagMode == TagMode.Overwrite)
 		{
 			CutExistingActivities(entities, changes, toSave, createdBy);
 		}
 
-		var tagGroups = new TagGroups(entities, changes, createdBy);
+		// Groups by key and group lists by group ids.
+		var ids = entities.GetLive(Group).Select(e => (Key: "group:" + e.Values!.Get<string>("key"), e.EntityId))
+			.Concat(entities.GetLive(GroupList).Select(e => (Key: "list:" + string.Join(",", e.Values!.Get<int[]>("groupIds") ?? Array.Empty<int>()), e.EntityId)))
+			.DistinctBy(e => e.Key).ToDictionary(e => e.Key, e => e.EntityId);
+		int GetOrCreate(string entityType, string key, params KeyValuePair<string, object?>[] values) =>
+			ids.TryGetValue(key, out var id) ? id : ids[key] = changes.Create(entityType, EntityValues.CreateNonNullValues(values), createdBy).EntityId;
+
 		foreach (var activity in toSave)
 		{
-			var values = EntityValues.CreateNonNullValues(new("name", activity.Name), new("notes", activity.Notes), activity.TimeInterval!.CreateFieldValue(),
-				new("createdBy", createdBy), new("groupListId", tagGroups.GetGroupListId(activity.Name)));
-			if (activity.ActivityId is { } activityId)
-			{
-				changes.Update(ChangeEntityTypes.Activity, activityId, values, createdBy);
-			}
-			else
-			{
-				changes.Create(ChangeEntityTypes.Activity, values, createdBy);
-			}
+			var groupIds = TagUtil.GetTags(activity.Name)
+				.Select(tag => GetOrCreate(Group, "group:" + tag.ToLowerInvariant(), new("name", tag), new("key", tag.ToLowerInvariant()))).Distinct().ToArray();
+			int? groupListId = groupIds.Length == 0 ? null : GetOrCreate(GroupList, "list:" + string.Join(",", groupIds), new KeyValuePair<string, object?>("groupIds", groupIds));
+			SaveActivity(changes, activity.ActivityId, EntityValues.CreateNonNullValues(new("name", activity.Name), new("notes", activity.Notes),
+				activity.TimeInterval!.CreateFieldValue(), new("createdBy", createdBy), new("groupListId", groupListId)), createdBy);
 		}
 
 		return await AppendAsync(changes, cancellationToken).ConfigureAwait(false);
@@ -102,21 +99,22 @@ public class TagService
 	private async Task<TagEditResult> AppendAsync(ChangeSet changes, CancellationToken cancellationToken)
 	{
 		var timeline = await _timelineService.AppendChangesAsync(changes, cancellationToken).ConfigureAwait(false);
-		var activityIds = changes.Changes.Where(c => c.EntityType == ChangeEntityTypes.Activity && c.Values != null).Select(c => c.EntityId).Distinct().ToArray();
+		var activityIds = changes.Changes.Where(c => c.EntityType == Activity && c.Values != null).Select(c => c.EntityId).Distinct().ToArray();
 		var activitiesAfterUpdate = await _activityReader.GetBatchAsync(new GetActivitiesQuery.ByActivityId(timeline.TimelineKey, activityIds), CreateActivityBatchOptions.Default, cancellationToken).ConfigureAwait(false);
 
 		return new TagEditResult(timeline, changes.Changes.ToArray(), activitiesAfterUpdate);
 	}
 
-	/// <summary>
-	/// Cuts the time of the saved activities out of the other live activities: one that is fully
-	/// covered is deleted, one that keeps a part is updated to it, and each further part becomes a
-	/// new activity with the same values (e.g. 9-12 cut by 10-11 gives 9-10 and 11-12).
-	/// </summary>
+	private static void SaveActivity(ChangeSet changes, int? activityId, EntityValues values, string? createdBy)
+	{
+		_ = activityId == null ? changes.Create(Activity, values, createdBy) : changes.Update(Activity, activityId.Value, values, createdBy);
+	}
+
+	/// <summary>Cuts the saved times out of the other activities, e.g. 9-12 cut by 10-11 gives 9-10 and 11-12.</summary>
 	private static void CutExistingActivities(ReportEntitySet entities, ChangeSet changes, TagActivityToSave[] toSave, string? createdBy)
 	{
 		var cuts = toSave.Select(a => a.TimeInterval!).ToArray();
-		foreach (var entity in entities.GetLive(ChangeEntityTypes.Activity).Where(e => toSave.All(a => a.ActivityId != e.EntityId)).ToArray())
+		foreach (var entity in entities.GetLive(Activity).Where(e => toSave.All(a => a.ActivityId != e.EntityId)).ToArray())
 		{
 			var interval = ActivityTimeInterval.FromValues(entity.Values);
 			if (interval == null || !cuts.Any(c => c.Start < interval.End && c.End > interval.Start))
@@ -133,60 +131,14 @@ public class TagService
 			var remaining = parts.Select(p => ActivityTimeInterval.CreateValidOrNull(p.Start, p.End)).OfType<ActivityTimeInterval>().ToArray();
 			if (remaining.Length == 0)
 			{
-				changes.Delete(ChangeEntityTypes.Activity, entity.EntityId, createdBy);
+				changes.Delete(Activity, entity.EntityId, createdBy);
 			}
 
 			for (var i = 0; i < remaining.Length; i++)
 			{
-				var values = EntityValues.CreateNonNullValues(entity.Values!.ToJObject().Properties().Select(p => new KeyValuePair<string, object?>(p.Name, p.Value))
-					.Append(remaining[i].CreateFieldValue()).ToArray());
-				if (i == 0)
-				{
-					changes.Update(ChangeEntityTypes.Activity, entity.EntityId, values, createdBy);
-				}
-				else
-				{
-					changes.Create(ChangeEntityTypes.Activity, values, createdBy);
-				}
+				SaveActivity(changes, i == 0 ? entity.EntityId : null, EntityValues.CreateNonNullValues(entity.Values!.ToJObject().Properties()
+					.Select(p => new KeyValuePair<string, object?>(p.Name, p.Value)).Append(remaining[i].CreateFieldValue()).ToArray()), createdBy);
 			}
-		}
-	}
-
-	/// <summary>The groups (by key) and group lists (by group ids) of a timeline, creating those missing in the change set.</summary>
-	private sealed class TagGroups
-	{
-		private readonly ChangeSet _changes;
-		private readonly string? _createdBy;
-		private readonly Dictionary<string, int> _groupIds;
-		private readonly Dictionary<string, int> _groupListIds;
-
-		public TagGroups(ReportEntitySet entities, ChangeSet changes, string? createdBy)
-		{
-			_changes = changes;
-			_createdBy = createdBy;
-			_groupIds = entities.GetLive(ChangeEntityTypes.Group).GroupBy(e => e.Values!.Get<string>("key") ?? "").ToDictionary(g => g.Key, g => g.First().EntityId);
-			_groupListIds = entities.GetLive(ChangeEntityTypes.GroupList).GroupBy(e => string.Join(",", e.Values!.Get<int[]>("groupIds") ?? Array.Empty<int>()))
-				.ToDictionary(g => g.Key, g => g.First().EntityId);
-		}
-
-		/// <summary>Null for a name without tags.</summary>
-		public int? GetGroupListId(string name)
-		{
-			var groupIds = TagUtil.GetTags(name)
-				.Select(tag => GetOrCreate(_groupIds, tag.ToLowerInvariant(), ChangeEntityTypes.Group, new("name", tag), new("key", tag.ToLowerInvariant())))
-				.Distinct().ToArray();
-
-			return groupIds.Length == 0 ? null : GetOrCreate(_groupListIds, string.Join(",", groupIds), ChangeEntityTypes.GroupList, new KeyValuePair<string, object?>("groupIds", groupIds));
-		}
-
-		private int GetOrCreate(Dictionary<string, int> ids, string key, string entityType, params KeyValuePair<string, object?>[] values)
-		{
-			if (!ids.TryGetValue(key, out var id))
-			{
-				ids[key] = id = _changes.Create(entityType, EntityValues.CreateNonNullValues(values), _createdBy).EntityId;
-			}
-
-			return id;
 		}
 	}
 }

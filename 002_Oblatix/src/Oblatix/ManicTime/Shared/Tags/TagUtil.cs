@@ -2,21 +2,16 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace Oblatix.ManicTime.Shared.Tags;
 
-/// <summary>
-/// Tag combinations as written by users: tags separated by commas, e.g. "Project A, Billable".
-/// </summary>
+/// <summary>Tag combinations: tags separated by commas, e.g. "Project A, Billable".</summary>
 public static class TagUtil
 {
-	/// <summary>The tags of a combination, trimmed, in their order; empty ones are left out.</summary>
+	/// <summary>The tags, trimmed; empty ones are left out.</summary>
 	public static string[] GetTags(string tagCombination)
 	{
 		return tagCombination.Split(',').Select(t => t.Trim()).Where(t => t.Length > 0).ToArray();
 	}
 
-	/// <summary>
-	/// True when the combination has at least one tag, no empty tag (e.g. "a,,b" or "a,") and no
-	/// control character.
-	/// </summary>
+	/// <summary>False for an empty tag (e.g. "a,,b" or "a,") or a control character.</summary>
 	public static bool IsValidTagCombinationStrict([NotNullWhen(true)] string? tagCombination)
 	{
 		return tagCombination != null

@@ -3,8 +3,5 @@ namespace Oblatix.ManicTime.Shared.Timelines.Diagnostics;
 /// <summary>The update state a timeline resource shows: whether its report still applies changes.</summary>
 public static class TimelineUpdateState
 {
-	public const string Updating = "Updating";
-	public const string UpToDate = "UpToDate";
-
-	public static string Get(bool isUpdating) => isUpdating ? Updating : UpToDate;
+	public static string Get(bool isUpdating) => isUpdating ? "Updating" : "UpToDate";
 }
