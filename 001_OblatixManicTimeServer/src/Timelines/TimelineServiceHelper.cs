@@ -11,8 +11,7 @@ public enum TimelineAccessType
 
 /// <summary>
 /// Decides the signed-in user's access to a timeline: the owner may read and edit its content;
-/// others may read with ViewTimelines and edit content with EditContent only as administrators
-/// (EditSettings), since the Users role grants every user those operations for their own timelines.
+/// others may read with ViewTimelines and edit content with EditContent.
 /// </summary>
 public class TimelineServiceHelper
 {
@@ -36,7 +35,7 @@ public class TimelineServiceHelper
 		var operation = accessType == TimelineAccessType.Read ? Operation.ViewTimelines : Operation.EditContent;
 
 		var token = _authorizationTokenAccessor.Token;
-		return Task.FromResult(ownerId == _userAccessor.User.UserId || (token.IsAuthorized(operation) && token.IsAuthorized(Operation.EditSettings)));
+		return Task.FromResult(ownerId == _userAccessor.User.UserId || token.IsAuthorized(operation));
 	}
 
 	/// <summary>Throws UnauthorizedAccessException (403) without that access.</summary>

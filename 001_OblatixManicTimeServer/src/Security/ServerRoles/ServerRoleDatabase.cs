@@ -6,7 +6,7 @@ using Oblatix.ManicTime.Shared.Profiling;
 namespace Oblatix.ManicTime.Server.Security.ServerRoles;
 
 /// <summary>
-/// A server role grants its operations to its members, or to every user when AllUsers is set.
+/// A server role grants its operations to its members.
 /// </summary>
 public class ServerRole
 {
@@ -14,7 +14,6 @@ public class ServerRole
 	public string Name { get; set; } = "";
 	public Operation[] Operations { get; set; } = Array.Empty<Operation>();
 	public int[] UserIds { get; set; } = Array.Empty<int>();
-	public bool AllUsers { get; set; }
 	public string? Timestamp { get; set; }
 	public DateTime UpdatedUtcTime { get; set; }
 
@@ -23,7 +22,8 @@ public class ServerRole
 
 /// <summary>
 /// Server roles as documents. The Administrators role grants every operation but
-/// ModifyNotAllowed; the Users role grants every user their own timelines.
+/// ModifyNotAllowed. Every user has their own timelines without an operation; the operations are
+/// about other users' data and the server.
 /// </summary>
 public class ServerRoleDatabase : IDocumentDatabase
 {
@@ -41,7 +41,7 @@ public class ServerRoleDatabase : IDocumentDatabase
 	public async Task<AuthorizationToken> GetAuthorizationTokenAsync(int userId, CancellationToken cancellationToken)
 	{
 		var roles = await GetRolesAsync(cancellationToken).ConfigureAwait(false);
-		return new AuthorizationToken(roles.Where(r => r.AllUsers || r.UserIds.Contains(userId)).SelectMany(r => r.Operations));
+		return new AuthorizationToken(roles.Where(r => r.UserIds.Contains(userId)).SelectMany(r => r.Operations));
 	}
 
 	public Task AddUserToRoleAsync(string roleName, int userId, CancellationToken cancellationToken)
@@ -65,8 +65,7 @@ public class ServerRoleDatabase : IDocumentDatabase
 			if (roles.Length > 0)
 				return roles;
 			var administrators = new ServerRole { Id = 1, Name = Administrators, Operations = Enum.GetValues<Operation>().Where(o => o != Operation.ModifyNotAllowed).ToArray() };
-			var users = new ServerRole { Id = 2, Name = "Users", Operations = new[] { Operation.ViewTimelines, Operation.EditTimelines, Operation.EditContent }, AllUsers = true };
-			return await _documentDatabase.ExecuteBatchAsync(new[] { DocumentDatabaseBatchCommand.Create(administrators), DocumentDatabaseBatchCommand.Create(users) }, cancellationToken).ConfigureAwait(false);
+			return await _documentDatabase.ExecuteBatchAsync(new[] { DocumentDatabaseBatchCommand.Create(administrators) }, cancellationToken).ConfigureAwait(false);
 		}
 	}
 
