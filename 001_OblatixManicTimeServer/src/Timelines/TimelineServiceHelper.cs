@@ -34,7 +34,8 @@ public class TimelineServiceHelper
 	{
 		var operation = accessType == TimelineAccessType.Read ? Operation.ViewTimelines : Operation.EditContent;
 
-		return Task.FromResult(ownerId == _userAccessor.User.UserId || _authorizationTokenAccessor.Token.IsAuthorized(operation));
+		var token = _authorizationTokenAccessor.Token;
+		return Task.FromResult(ownerId == _userAccessor.User.UserId || token.IsAuthorized(operation));
 	}
 
 	/// <summary>Throws UnauthorizedAccessException (403) without that access.</summary>

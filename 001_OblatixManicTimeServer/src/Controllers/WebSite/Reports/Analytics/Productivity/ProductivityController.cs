@@ -2,7 +2,6 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Product
 
 using Oblatix.ManicTime.Server.Categories;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Collections;
 using Oblatix.ManicTime.Shared.DayStartShifting;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Intervals;
@@ -14,7 +13,6 @@ using Microsoft.AspNetCore.Mvc;
 using ManicTime.Server.Controllers.WebSite.Timelines.Status;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Reports.Analytics.Timelines;
 using Oblatix.ManicTime.Shared.Categories;
-using Oblatix.ManicTime.Shared.TranslationServices;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Timelines.Diagnostics;
 using Microsoft.Extensions.Logging;
