@@ -5,6 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace OblatixManicTimeServer.Tests;
@@ -20,6 +21,7 @@ public sealed class AnalyticsReportFixture : IDisposable
 		Server = new ServerHost(UsersTests.AdministratorSettings());
 		Second = Server.Services.GetRequiredService<IUserDatabase>().SaveAsync(ServerUser.CreateNew(ManicTimeUser.Type, "b@example.com", "b@example.com", "B",
 			new PasswordHasher().HashPassword("secret"), null, null, null, 1), default).Result.UserId;
+		Server.Services.GetRequiredService<TeamDatabase>().SaveAsync(new Team { Name = "B team", Members = new[] { new TeamMember(Second) } }, default).Wait();
 		// A: Mon 08-12, away 12-13, 13-17; Tue 09-11 and 01-02 in the night to Wed; Sat 10-11.
 		Publish(Admin, "cu-a", Usage(("03-04T08:00", "03-04T12:00"), ("03-04T13:00", "03-04T17:00"), ("03-05T09:00", "03-05T11:00"),
 			("03-06T01:00", "03-06T02:00"), ("03-09T10:00", "03-09T11:00")));
@@ -85,6 +87,7 @@ public class AnalyticsReportTests : IClassFixture<AnalyticsReportFixture>
 	[Theory]
 	[InlineData("", "00:00:00", "50400,7200,10800,0,0,3600,0", "50400,7200,10800,null,null,3600,null")]
 	[InlineData("&daysOfWeek=Monday,3", "00:00:00", "50400,10800", "50400,10800")]
+	[InlineData("&teamId=1", "00:00:00", "21600,0,7200,0,0,0,0", "21600,null,7200,null,null,null,null")]
 	[InlineData("&userIds=2", "00:00:00", "21600,0,7200,0,0,0,0", "21600,null,7200,null,null,null,null")]
 	// With the day starting at 04:00, A's 01-02 in the night to Wednesday counts on Tuesday.
 	[InlineData("", "04:00:00", "50400,10800,7200,0,0,3600,0", "50400,10800,7200,null,null,3600,null")]
@@ -106,6 +109,7 @@ public class AnalyticsReportTests : IClassFixture<AnalyticsReportFixture>
 	[InlineData("", 18000, 1800, 0.5)]
 	[InlineData("&userIds=1", 10800, 900, 0.25)]
 	[InlineData("&userIds=2&groupBy=1", 14400, 1800, 0.5)]
+	[InlineData("&groupBy=2", 14400, 1800, 0.5)]
 	[InlineData("&daysOfWeek=1", 50400, 3600, 1)]
 	public async Task UsageAveragesAndInterruptions(string filter, int active, int away, double interruptions)
 	{

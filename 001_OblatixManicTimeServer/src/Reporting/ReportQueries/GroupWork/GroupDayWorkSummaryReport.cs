@@ -9,6 +9,7 @@ using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
 using Oblatix.ManicTime.Shared.Reporting.ReportQueries;
+using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Time;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
@@ -33,10 +34,12 @@ public class GroupDayWorkSummaryReport
 	private readonly IActivityReader _activityReader;
 	private readonly IActivityReportDatabase _activityReportDatabase;
 	private readonly ArchivedUserReader _archivedUserReader;
+	private readonly TeamDatabase _teamDatabase;
 
 	public GroupDayWorkSummaryReport(GlobalAppSettings appSettings, IUserDatabase userDatabase, ITimelineService timelineService,
-		IActivityReader activityReader, IActivityReportDatabase activityReportDatabase, ArchivedUserReader archivedUserReader)
+		IActivityReader activityReader, IActivityReportDatabase activityReportDatabase, ArchivedUserReader archivedUserReader, TeamDatabase teamDatabase)
 	{
+		_teamDatabase = teamDatabase;
 		_appSettings = appSettings;
 		_userDatabase = userDatabase;
 		_timelineService = timelineService;
@@ -82,10 +85,13 @@ public class GroupDayWorkSummaryReport
 			users.Values.Where(u => u.ActiveStatus is UserActiveStatus.Archived or UserActiveStatus.ArchivedByUsernameConflict).Select(u => u.UserId).ToHashSet(),
 			null));
 
+		var teams = query.GroupBy == GroupByUnit.Team ? await _teamDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false) : Array.Empty<Team>();
 		var all = new DayWorkSummaryGroup(GroupByUnit.None, null, "");
+		// A user is counted in each of their teams.
 		DayWorkSummaryGroup[] GetGroups(int userId) => query.GroupBy switch
 		{
 			GroupByUnit.User => new[] { new DayWorkSummaryGroup(GroupByUnit.User, userId, users[userId].DisplayName) },
+			GroupByUnit.Team => teams.Where(t => t.Members.Any(m => m.UserId == userId)).Select(t => new DayWorkSummaryGroup(GroupByUnit.Team, t.Id, t.Name)).ToArray(),
 			_ => new[] { all },
 		};
 
