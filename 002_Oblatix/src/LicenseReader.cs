@@ -1,9 +1,7 @@
-using System.Diagnostics.CodeAnalysis;
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
 using Oblatix.ManicTime.Server.Licenses;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Error;
 using Oblatix.ManicTime.Shared.Timelines.ChangeLogs.Schema;
 
 /// <summary>
@@ -41,15 +39,4 @@ internal class LicenseReader {
     /// The same stored licence as ReadLicense, under the name the user service reads it by.
     /// </summary>
     public StoredLicense? GetLicense() => ReadLicense();
-
-    /// <summary>
-    /// Users may be created while a licence or trial is stored whose limit has not run out.
-    /// </summary>
-    public bool CanCreateUsers([NotNullWhen(false)] out FaultResult? error) {
-        var license = ReadLicense();
-        error = license == null || license.Limit.Enabled
-            ? new FaultResult(FaultResult.Error("There is no valid licence."), FaultResultKind.LicenseRequired.Value)
-            : null;
-        return error == null;
-    }
 }

@@ -7,8 +7,6 @@ namespace Oblatix.ManicTime.Server.Users;
 /// </summary>
 public interface IUserService
 {
-	bool CanEditUsers { get; }
-
 	IUserSource CreateUserSource(string username, string? displayName = null, string? password = null, string? token = null,
 		string? cookieSecret = null, string? lockSecret = null, string? passwordResetSecret = null);
 
@@ -20,15 +18,11 @@ public interface IUserService
 
 	Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken);
 
-	Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken);
-
 	Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>> GetAllowedOperationsAsync(IEnumerable<ServerUser> users, int currentUserId, CancellationToken cancellationToken);
 
 	Task<bool> IsUserOperationAllowedAsync(int currentUserId, ServerUser user, ServerUserOperation serverUserOperation, CancellationToken cancellationToken);
 
 	Task ChangeUserEmailAsync(int userId, string email, CancellationToken cancellationToken);
-
-	Task SetMailErrorAsync(int userId, string? mailError, CancellationToken cancellationToken);
 
 	Task<ServerUser?> LockUserAsync(IUserSource user, CancellationToken cancellationToken);
 
@@ -46,13 +40,9 @@ public interface IUserService
 
 	Task DeleteCustomWorkTimeAsync(int userId, CancellationToken cancellationToken);
 
-	Task RemoveAllUserReferencesAsync(ServerUser user, CancellationToken cancellationToken);
-
 	Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken);
 
 	Task RenameDuplicateUsernamesAsync(CancellationToken cancellationToken);
 
 	Task UpdateNameFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken);
-
-	Task UpdateNamesFromActiveDirectoryAsync(IEnumerable<ServerUser> users, CancellationToken cancellationToken);
 }

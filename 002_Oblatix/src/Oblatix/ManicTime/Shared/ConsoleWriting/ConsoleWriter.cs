@@ -39,7 +39,5 @@ public static class ConsoleWriter
 
 	public static void Info(string text) => Output.Write(ConsoleWriterEntryType.Info, text, ConsoleLineEnding.Line);
 
-	public static void Warning(string text) => Output.Write(ConsoleWriterEntryType.Warning, text, ConsoleLineEnding.Line);
-
 	public static void Error(string text) => Output.Write(ConsoleWriterEntryType.Error, text, ConsoleLineEnding.Line);
 }
