@@ -18,8 +18,11 @@ public sealed class ApplicationLogLoggerProvider : ILoggerProvider, ILogger
 
 	public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
 	{
-		if (IsEnabled(logLevel))
-			ApplicationLog.WriteWarning(formatter(state, exception) + (exception == null ? "" : Environment.NewLine + exception));
+		var text = formatter(state, exception) + (exception == null ? "" : Environment.NewLine + exception);
+		if (logLevel >= LogLevel.Error)
+			ApplicationLog.WriteError(text);
+		else if (IsEnabled(logLevel))
+			ApplicationLog.WriteWarning(text);
 	}
 
 	public void Dispose()
