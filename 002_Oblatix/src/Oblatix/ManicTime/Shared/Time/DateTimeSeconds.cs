@@ -23,13 +23,7 @@ public readonly record struct DateTimeSeconds : IComparable<DateTimeSeconds>
 	public override string ToString() => DateTimeSecondsJson.Serialize(this);
 
 	public static implicit operator DateTimeSeconds(DateTime dateTime) => new(dateTime);
-	public static explicit operator DateTime(DateTimeSeconds value) => value.DateTime;
 
-	public static TimeSpanSeconds operator -(DateTimeSeconds a, DateTimeSeconds b) => new((a.DateTime - b.DateTime).Ticks / TimeSpan.TicksPerSecond);
-	public static DateTimeSeconds operator +(DateTimeSeconds a, TimeSpanSeconds b) => a.AddSeconds(b.Seconds);
-	public static DateTimeSeconds operator -(DateTimeSeconds a, TimeSpanSeconds b) => a.AddSeconds(-b.Seconds);
 	public static bool operator <(DateTimeSeconds a, DateTimeSeconds b) => a.DateTime < b.DateTime;
 	public static bool operator >(DateTimeSeconds a, DateTimeSeconds b) => a.DateTime > b.DateTime;
-	public static bool operator <=(DateTimeSeconds a, DateTimeSeconds b) => a.DateTime <= b.DateTime;
-	public static bool operator >=(DateTimeSeconds a, DateTimeSeconds b) => a.DateTime >= b.DateTime;
 }

@@ -17,6 +17,4 @@ public readonly record struct TimeOnlySeconds
 	/// </summary>
 	public static TimeSpanSeconds operator -(TimeOnlySeconds end, TimeOnlySeconds start)
 		=> new(((end.Seconds - start.Seconds) % SecondsPerDay + SecondsPerDay) % SecondsPerDay);
-
-	public static explicit operator int(TimeOnlySeconds value) => value.Seconds;
 }

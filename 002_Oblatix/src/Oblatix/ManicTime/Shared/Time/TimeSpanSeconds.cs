@@ -16,13 +16,9 @@ public readonly record struct TimeSpanSeconds(long Seconds) : IComparable<TimeSp
 	public static TimeSpanSeconds operator -(TimeSpanSeconds a, TimeSpanSeconds b) => new(a.Seconds - b.Seconds);
 	public static bool operator <(TimeSpanSeconds a, TimeSpanSeconds b) => a.Seconds < b.Seconds;
 	public static bool operator >(TimeSpanSeconds a, TimeSpanSeconds b) => a.Seconds > b.Seconds;
-	public static bool operator <=(TimeSpanSeconds a, TimeSpanSeconds b) => a.Seconds <= b.Seconds;
-	public static bool operator >=(TimeSpanSeconds a, TimeSpanSeconds b) => a.Seconds >= b.Seconds;
 
 	public static explicit operator long(TimeSpanSeconds value) => value.Seconds;
-	public static explicit operator int(TimeSpanSeconds value) => checked((int)value.Seconds);
 	public static explicit operator TimeSpanSeconds(long seconds) => new(seconds);
-	public static explicit operator TimeSpan(TimeSpanSeconds value) => TimeSpan.FromSeconds(value.Seconds);
 }
 
 /// <summary>

@@ -10,6 +10,4 @@ public static class DateTimeSecondsJson
 	public const string Format = "yyyy-MM-ddTHH:mm:ss";
 
 	public static string Serialize(DateTimeSeconds value) => value.DateTime.ToString(Format, CultureInfo.InvariantCulture);
-
-	public static DateTimeSeconds Deserialize(string value) => DateTime.ParseExact(value, Format, CultureInfo.InvariantCulture);
 }
