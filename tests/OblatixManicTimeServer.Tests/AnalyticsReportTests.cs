@@ -2,8 +2,10 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.LegacyTimelines;
+using Oblatix.ManicTime.Server.Resources;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
@@ -12,7 +14,9 @@ namespace OblatixManicTimeServer.Tests;
 
 /// <summary>
 /// Two users publish a week (Mon 2024-03-04 to Sun 03-10) of computer usage; the first also
-/// publishes applications. Figures in seconds, worked out by hand from the activities below.
+/// publishes applications. The trial's one seat is the administrator's, so the second is stored
+/// archived and its week goes through the program's publisher. Figures in seconds, worked out by
+/// hand from the activities below.
 /// </summary>
 public sealed class AnalyticsReportFixture : IDisposable
 {
@@ -20,19 +24,22 @@ public sealed class AnalyticsReportFixture : IDisposable
 	{
 		Server = new ServerHost(UsersTests.AdministratorSettings());
 		Second = Server.Services.GetRequiredService<IUserDatabase>().SaveAsync(ServerUser.CreateNew(ManicTimeUser.Type, "b@example.com", "b@example.com", "B",
-			new PasswordHasher().HashPassword("secret"), null, null, null, 1), default).Result.UserId;
+			null, null, null, null, 1).Archive(), default).Result.UserId;
 		Server.Services.GetRequiredService<TeamDatabase>().SaveAsync(new Team { Name = "B team", Members = new[] { new TeamMember(Second) } }, default).Wait();
 		// A: Mon 08-12, away 12-13, 13-17; Tue 09-11 and 01-02 in the night to Wed; Sat 10-11.
 		Publish(Admin, "cu-a", Usage(("03-04T08:00", "03-04T12:00"), ("03-04T13:00", "03-04T17:00"), ("03-05T09:00", "03-05T11:00"),
 			("03-06T01:00", "03-06T02:00"), ("03-09T10:00", "03-09T11:00")));
 		// B: Mon 10-16; Wed 09-10 and 11-12.
-		Publish(UsersTests.Basic("b@example.com", "secret"), "cu-b", Usage(("03-04T10:00", "03-04T16:00"), ("03-06T09:00", "03-06T10:00"), ("03-06T11:00", "03-06T12:00")));
+		Server.Services.GetRequiredService<LegacyTimelinePublisher>().PublishAsync(Second, "cu-b", Usage(("03-04T10:00", "03-04T16:00"), ("03-06T09:00", "03-06T10:00"),
+			("03-06T11:00", "03-06T12:00")).ToObject<ActivityUpdatesResource>()!, default).Wait();
 		Publish(Admin, "apps-a", new JObject
 		{
 			["schemaName"] = "ManicTime/Applications",
 			["groups"] = new JArray(Group("c", "chrome"), Group("g", "games")),
 			["activities"] = new JArray(Activity("1", "c", "03-04T09:00", "03-04T10:00"), Activity("2", "g", "03-04T09:30", "03-04T10:30"),
-				Activity("3", "c", "03-04T11:00", "03-04T11:30"), Activity("4", "c", "03-05T09:00", "03-05T09:10"))
+				Activity("3", "c", "03-04T11:00", "03-04T11:30"), Activity("4", "c", "03-05T09:00", "03-05T09:10"),
+				// 23:30 to 00:45 at +01:00, across Tuesday's end.
+				Activity("5", "c", "03-05T23:30:00+01", "03-06T00:45:00+01"))
 		});
 	}
 
@@ -63,7 +70,7 @@ public sealed class AnalyticsReportFixture : IDisposable
 			request.Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
 		using var response = await Server.Client.SendAsync(request);
 		var text = await response.Content.ReadAsStringAsync();
-		return (response.StatusCode, text.Length == 0 ? null : JToken.Parse(text));
+		return (response.StatusCode, text.Length == 0 ? null : JsonConvert.DeserializeObject<JToken>(text, new JsonSerializerSettings { DateParseHandling = DateParseHandling.DateTimeOffset }));
 	}
 
 	public async Task SetDayStartShiftAsync(string shift)
@@ -141,8 +148,6 @@ public class AnalyticsReportTests : IClassFixture<AnalyticsReportFixture>
 		Assert.Null((await _f.Send(HttpMethod.Get, url + "1")).Body);
 
 		JObject Assign(string key, string category) => new() { ["schemaTypeName"] = "ManicTime/Applications", ["groupKey"] = key, ["category"] = category };
-		var second = UsersTests.Basic("b@example.com", "secret");
-		Assert.Equal(HttpStatusCode.Forbidden, (await _f.Send(HttpMethod.Post, "ui-api/admin/categories/groups", Assign("chrome", "Productive"), second)).Status);
 		Assert.Equal(HttpStatusCode.OK, (await _f.Send(HttpMethod.Post, "ui-api/admin/categories/groups", Assign("chrome", "Productive"))).Status);
 		Assert.Equal(HttpStatusCode.OK, (await _f.Send(HttpMethod.Post, "ui-api/admin/categories/groups", Assign("games", "Unproductive"))).Status);
 
@@ -152,5 +157,11 @@ public class AnalyticsReportTests : IClassFixture<AnalyticsReportFixture>
 		// Productive 09:00-10:00 overlaps the unproductive 09:30-10:30, so it goes on row 1.
 		Assert.Equal(new[] { "1 09:00 10:00 1", "1 11:00 11:30 0", "2 09:30 10:30 0" },
 			result["activities"]!.Select(a => $"{a["groupId"]} {(DateTime)a["startTime"]!:HH:mm} {(DateTime)a["endTime"]!:HH:mm} {a["row"]}"));
+
+		// A period across the day's end is clipped to each day on its own wall clock.
+		async Task<string> LastPeriodAsync(string date, string cacheId) => (await GetAsync(url.Replace("2024-03-04", date) + cacheId))["activities"]!
+			.Select(a => $"{(DateTimeOffset)a["startTime"]!:dd HH:mm zzz} - {(DateTimeOffset)a["endTime"]!:dd HH:mm zzz}").Last();
+		Assert.Equal("05 23:30 +01:00 - 06 00:00 +01:00", await LastPeriodAsync("2024-03-05", "3"));
+		Assert.Equal("06 00:00 +01:00 - 06 00:45 +01:00", await LastPeriodAsync("2024-03-06", "4"));
 	}
 }

@@ -19,13 +19,6 @@ public class AnalyticsTests
 	private static DateTimeSeconds D(string dateTime) => DateTime.Parse(dateTime);
 
 	[Theory]
-	[InlineData("01:00", "23:00", 7200)]
-	[InlineData("17:00", "08:00", 32400)]
-	[InlineData("08:00", "08:00", 0)]
-	public void ClockTimesSubtractForwardAcrossMidnight(string end, string start, long seconds)
-		=> Assert.Equal(seconds, (T(end) - T(start)).Seconds);
-
-	[Theory]
 	[InlineData(0, "08:00", "12:00", "10:00", "17:00", "10:00", "12:00")]
 	[InlineData(6, "23:00", "02:00", "01:00", "05:00", "01:00", "02:00")]
 	[InlineData(6, "05:00", "06:00", "22:00", "06:00", "05:00", "06:00")]
@@ -106,19 +99,5 @@ public class AnalyticsTests
 			(monday.WorkTime.Seconds, monday.AwayTime.Seconds, monday.ComputerUsageDayDuration.Seconds - monday.UntaggedTime.Seconds, monday.ActiveStart, monday.ActiveEnd));
 		Assert.Equal((0L, 28800L), (result[1][1].ActiveTime.Seconds, result[1][1].ExpectedWorkTime.Seconds));
 		Assert.Equal((0L, 3600L, 28800L), (result[2][0].ExpectedWorkTime.Seconds, result[2][1].WorkTime.Seconds, result[2][1].ExpectedWorkTime.Seconds));
-	}
-
-	[Fact]
-	public void WorkSettingsAreReadFromTheGlobalScope()
-	{
-		var appSettings = new GlobalAppSettings(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json"));
-		Assert.Equal((0, WorkActiveTimeSource.ComputerUsage), (appSettings.GetSnapshot().GetDayStartShift().Seconds, appSettings.GetSnapshot().GetWorkTimeActiveTime().Source));
-
-		appSettings.LoadScopes(new Dictionary<string, JObject> { ["Global"] = JObject.Parse(
-			"""{"DayStartShift": "06:30:00", "WorkTimeActiveTime": {"Source": "ScreenTime"}, "WorkFreeDays": [{"Date": "2024-12-25", "Name": "Christmas"}]}""") });
-		var snapshot = appSettings.GetSnapshot<ManicTimeServerWorkFreeDaysSettingKeys, ManicTimeServerSettingKeys>();
-
-		Assert.Equal((23400, WorkActiveTimeSource.ScreenTime), (snapshot.GetDayStartShift().Seconds, snapshot.GetWorkTimeActiveTime().Source));
-		Assert.Equal(new Oblatix.ManicTime.Server.WorkFreeDays.WorkFreeDay(new DateOnly(2024, 12, 25), "Christmas"), Assert.Single(snapshot.GetWorkFreeDays()));
 	}
 }

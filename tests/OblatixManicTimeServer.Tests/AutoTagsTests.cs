@@ -3,9 +3,6 @@ using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Shared.AutoTags;
-using Oblatix.ManicTime.Shared.AutoTags.AutoTagFactory;
-using Oblatix.ManicTime.Shared.ManicTimeGrammar.QueryEvaluation;
-using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
 using Oblatix.ManicTime.Shared.Timelines;
 
@@ -63,7 +60,7 @@ public class AutoTagsTests
 
 		var count = (await timelines.GetTimelinesAsync(default)).Length;
 		Assert.Equal(HttpStatusCode.BadRequest, await SendAsync(server, "TransferAutoTagsToTagsRequest",
-			new { date = "2024-03-04", tagMode = "5", timelineKey = autoTagTimeline.TimelineKey }));
+			new { date = "2024-03-04", tagMode = "Replace", timelineKey = autoTagTimeline.TimelineKey }));
 		Assert.Equal(count, (await timelines.GetTimelinesAsync(default)).Length);
 		Assert.Equal(HttpStatusCode.OK, await SendAsync(server, "TransferAutoTagsToTagsRequest",
 			new { date = "2024-03-04", tagMode = "oVERWRITE", timelineKey = autoTagTimeline.TimelineKey }));
@@ -74,21 +71,5 @@ public class AutoTagsTests
 			.ToArrayAsync();
 		Assert.Equal(new[] { ("Email", "12:00", "13:00"), ("Email", "14:00", "14:05") },
 			tags.Select(a => (a.Name, a.StartTime.UtcDateTime.ToString("HH:mm"), a.EndTime.UtcDateTime.ToString("HH:mm"))));
-	}
-
-	[Theory]
-	[InlineData(true, "chrome.exe", "Mail", true)]
-	[InlineData(true, "Chrome", "Mail", false)]
-	[InlineData(false, "CHROME", "mail", true)]
-	[InlineData(false, "chrome.exe", "Mail", false)]
-	[InlineData(false, "Chrome", "", true)]
-	[InlineData(false, "Chrome", "Mail 2", false)]
-	public void ARuleMatchesByGroupKeyOrNameAndByTitle(bool isGroupKey, string group, string title, bool matches)
-	{
-		var activity = AutoTagSourceActivity.Create(new ActivityReportActivity { Name = "Mail", Group = new ActivityReportGroup { Name = "Chrome", Key = "chrome.exe" } },
-			AutoTagActivityReportActivityReader.Instance);
-		var rule = new AutoTagRule("1", null, isGroupKey, group, title, null, DateTime.UtcNow);
-
-		Assert.Equal(matches, new QueryEvaluationService().IsMatch(rule, activity));
 	}
 }

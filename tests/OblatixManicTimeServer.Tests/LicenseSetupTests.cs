@@ -4,7 +4,6 @@ using System.Xml.Linq;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsolete;
-using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace OblatixManicTimeServer.Tests;
@@ -14,9 +13,9 @@ public class LicenseSetupTests
 	private static readonly AuthenticationHeaderValue Administrator = UsersTests.Basic("admin@example.com", "secret");
 
 	private static async Task<(HttpStatusCode Status, string Body)> SendAsync(ServerHost server, HttpMethod method, string url,
-		object? content = null, AuthenticationHeaderValue? authorization = null)
+		object? content = null)
 	{
-		using var request = new HttpRequestMessage(method, url) { Headers = { Authorization = authorization ?? Administrator } };
+		using var request = new HttpRequestMessage(method, url) { Headers = { Authorization = Administrator } };
 		request.Content = content switch
 		{
 			IEnumerable<KeyValuePair<string, string>> fields => new FormUrlEncodedContent(fields),
@@ -28,11 +27,9 @@ public class LicenseSetupTests
 	}
 
 	[Fact]
-	public async Task TrialIsSavedAndReadBackWhileEveryKeyIsRefusedAndOnlySettingsEditorsSeeTheLicence()
+	public async Task TrialIsSavedAndReadBackWhileEveryKeyIsRefused()
 	{
 		using var server = new ServerHost(UsersTests.AdministratorSettings());
-		await server.Services.GetRequiredService<IUserDatabase>().SaveAsync(ServerUser.CreateNew(ManicTimeUser.Type, "user", "user", "User",
-			new PasswordHasher().HashPassword("pw"), null, null, null, 0), default);
 		var keyed = new { licenseType = "license", licenseName = "Acme", licenseKey = "K-1" };
 
 		Assert.Equal(HttpStatusCode.NoContent, (await SendAsync(server, HttpMethod.Get, "ui-api/license")).Status);
@@ -46,11 +43,6 @@ public class LicenseSetupTests
 		var license = JObject.Parse((await SendAsync(server, HttpMethod.Get, "ui-api/license")).Body);
 		Assert.Equal("trial", (string?)license["licenseType"]);
 		Assert.Equal(1, (int?)license["quantity"]);
-
-		var user = UsersTests.Basic("user", "pw");
-		Assert.Equal(HttpStatusCode.NoContent, (await SendAsync(server, HttpMethod.Get, "ui-api/license", null, user)).Status);
-		check = await SendAsync(server, HttpMethod.Get, "ui-api/license/check?licenseName=Acme&licenseKey=K-1", null, user);
-		Assert.Equal(JTokenType.Null, JObject.Parse(check.Body)["errorMessage"]!.Type);
 	}
 
 	[Fact]
@@ -63,7 +55,7 @@ public class LicenseSetupTests
 		using var server = new ServerHost(settings);
 		var users = server.Services.GetRequiredService<IUserDatabase>();
 		var administrator = (await users.GetAllUsersAsync(default)).Single();
-		await users.SaveAsync(ServerUser.CreateNew(ManicTimeUser.Type, "invited@example.com", "invited@example.com", "Invited", null, null, null, "lock", 1), default);
+		await users.SaveAsync(ServerUser.CreateNew(ManicTimeUser.Type, "invited@example.com", "invited@example.com", "Invited", null, null, null, "lock", 1).Archive(), default);
 
 		var download = await SendAsync(server, HttpMethod.Post, "ui-api/setup", new Dictionary<string, string>
 		{

@@ -5,6 +5,8 @@ using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Shared.Reporting.ActivityReport.ActivityReader;
+using Oblatix.ManicTime.Shared.Tagging;
+using Oblatix.ManicTime.Shared.Timelines.ChangeLogs;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
 
@@ -26,11 +28,16 @@ public class MyTimelinesTests
 		using var server = new ServerHost(UsersTests.AdministratorSettings());
 		var administrator = (await server.Services.GetRequiredService<IUserDatabase>().GetAllUsersAsync(default)).Single();
 		var serverTagTimeline = await server.Services.GetRequiredService<ServerTagTimelineService>().EnsureServerTagTimelineCreatedForUserAsync(administrator, default);
+		var start = new DateTimeOffset(2024, 3, 4, 9, 0, 0, TimeSpan.FromHours(1));
+		await server.Services.GetRequiredService<TagService>().SaveAsync(serverTagTimeline,
+			new[] { new TagActivityToSave(null, "Existing", null, ActivityTimeInterval.CreateValidOrNull(start, start.AddHours(10))) }, TagMode.Merge, null, default);
+		// 30 tags of 5 minutes, every 20 minutes from 09:10, within the existing 09:00-19:00.
 		var tags = new JObject
 		{
 			["schemaName"] = "ManicTime/Tags",
 			["groups"] = new JArray(new JObject { ["groupId"] = "g", ["displayName"] = "Work" }),
-			["activities"] = new JArray(new JObject { ["activityId"] = "1", ["groupId"] = "g", ["displayName"] = "Work, Project", ["startTime"] = "2024-03-04T09:00:00+01:00", ["endTime"] = "2024-03-04T11:00:00+01:00" })
+			["activities"] = new JArray(Enumerable.Range(0, 30).Select(i => new JObject { ["activityId"] = i.ToString(), ["groupId"] = "g", ["displayName"] = "Work, Project",
+				["startTime"] = start.AddMinutes(10 + 20 * i), ["endTime"] = start.AddMinutes(15 + 20 * i) }))
 		};
 		(await SendAsync(server, HttpMethod.Post, "api/timelines/tags1/activityupdates", tags)).EnsureSuccessStatusCode();
 
@@ -52,6 +59,8 @@ public class MyTimelinesTests
 		Assert.Null(await server.Services.GetRequiredService<ITimelineService>().GetTimelineAsync("tags1"));
 		var merged = await server.Services.GetRequiredService<IActivityReader>()
 			.GetAsync(new GetActivitiesQuery.General(new[] { serverTagTimeline.TimelineKey }, new DateTime(2024, 3, 4), new DateTime(2024, 3, 5)), default).ToArrayAsync();
-		Assert.Equal("Work, Project", merged.Single().Name);
+		Assert.Equal(30, merged.Count(a => a.Name == "Work, Project"));
+		var existing = merged.Where(a => a.Name == "Existing").ToArray();
+		Assert.Equal((31, 450.0), (existing.Length, existing.Sum(a => (a.EndTime - a.StartTime).TotalMinutes)));
 	}
 }

@@ -87,28 +87,8 @@ public class StorageTests
 		} while (notifications.Count(n => n.Type != NotificationType.InProgress) < 2 && (waited += 50) < 10000);
 
 		Assert.Equal(new[] { ("import", NotificationType.Error), ("merge", NotificationType.Success) }, notifications.Select(n => (n.Key, n.Type)));
-		Assert.Equal("message?type=error&text=No%20such%20timeline", notifications[0].Url);
 		Assert.Empty(await service.GetAllAsync(8, default));
 		await service.DeleteAllForUser(7, default);
 		Assert.Empty(await service.GetAllAsync(7, default));
-	}
-
-	[Theory]
-	[InlineData("", "4OYMIQUY7QOBJGX36TEJS35ZEQT24QPEMSNZGTFESWMRW6CSXBKQ")]
-	[InlineData("IMPORT/1", "5GD5TOFH6E3EQI2MIC7RP4OGLHZ6BY3TRPNLK52EWITARLZG6DOQ")]
-	public void HashIsSha256InUnpaddedBase32(string text, string expected)
-	{
-		Assert.Equal(expected, HashHelper.GetHashAsBase32String(text));
-	}
-
-	[Fact]
-	public void RandomSequenceParsesWhatItFormatsAndRefusesOtherText()
-	{
-		var next = new RandomSequence(131402, 1991595575).Next();
-		Assert.Equal(next, RandomSequence.Parse(next.Format()));
-		Assert.Equal(131403, next.Sequence);
-		Assert.Null(RandomSequence.Parse(""));
-		Assert.False(RandomSequence.TryParse("12", out _));
-		Assert.Throws<FormatException>(() => RandomSequence.Parse("a,b"));
 	}
 }

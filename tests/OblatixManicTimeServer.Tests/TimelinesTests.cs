@@ -79,8 +79,11 @@ public class TimelinesTests
 		Assert.Equal(new[] { "Mail", "News 2" }, apps.Select(a => a.Name));
 		Assert.Equal(TimeSpan.FromHours(1), apps[1].EndTime - apps[1].StartTime);
 
+		// A refused publish leaves the device as it was.
 		applications["activities"] = new JArray(Activity("z", "unknown", "2024-03-05T10:00:00+01:00", "2024-03-05T11:00:00+01:00"));
+		(applications["environmentId"], applications["deviceName"]) = ("pc-1", "Renamed");
 		Assert.Equal(HttpStatusCode.BadRequest, await PublishAsync(server, "apps", applications));
+		Assert.Equal("Desk PC", (await server.Services.GetRequiredService<TimelineEnvironmentDatabase>().GetAsync("pc-1", default))!.DeviceName);
 	}
 
 	[Fact]
@@ -144,7 +147,7 @@ public class TimelinesTests
 
 		Assert.Equal(duration, ActivityTimeInterval.FromValues(values)?.DurationSeconds);
 		Assert.Equal(duration == null ? null : start, ActivityTimeInterval.FromValues(values)?.Start);
-		Assert.Equal(duration == null ? null : new[] { "relatedActivityId", "name", "timeInterval" }, values?.Names);
+		Assert.Equal(duration == null ? null : "5", values?.Get<string>("relatedActivityId"));
 		Assert.Null(ActivityTimeInterval.CreateValidOrNull(default, start));
 	}
 }

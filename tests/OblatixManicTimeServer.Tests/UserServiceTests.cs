@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Scheduling;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.AppSettings;
@@ -17,7 +18,7 @@ namespace OblatixManicTimeServer.Tests;
 public class UserServiceTests
 {
 	[Fact]
-	public async Task AnInvitedUserIsActivatedResetsItsPasswordIsChangedLockedAndDeletedWithWhatIsTheirs()
+	public async Task AnInvitedUserIsActivatedResetsItsPasswordAndIsDeletedWithWhatIsTheirsAndTheAdministratorChangesItsAddress()
 	{
 		using var server = new ServerHost(UsersTests.AdministratorSettings());
 		var admin = UsersTests.Basic("admin@example.com", "secret");
@@ -33,24 +34,20 @@ public class UserServiceTests
 
 		Assert.Equal("false", await Read(HttpMethod.Get, "ui-api/users/can-create"));
 		var invited = JObject.Parse(await Read(HttpMethod.Post, "ui-api/users", new { Username = "ann@x.io", LockSecret = "lock" }));
-		// A trial's one seat is the administrator's: the invitation is archived; made active as a licence with a free seat would.
+		// A trial's one seat is the administrator's: the invitation is archived, and an archived user does not sign in.
 		Assert.Equal((int)UserActiveStatus.Archived, (int)invited["activeStatus"]!);
 		var id = (int)invited["userId"]!;
-		await users.SaveAsync((await users.GetUsersAsync(default, id)).Single() with { ActiveStatus = UserActiveStatus.Active }, default);
+		Assert.Equal(HttpStatusCode.BadRequest, await Status(HttpMethod.Post, "ui-api/users", new { Username = "not an address", LockSecret = "lock" }, admin));
 
 		Assert.Equal(HttpStatusCode.BadRequest, await Account("activate", new { Username = "ann@x.io", LockSecret = "wrong", Password = "one" }));
 		Assert.Equal(HttpStatusCode.OK, await Account("activate", new { Username = "ann@x.io", LockSecret = "lock", Password = "one" }));
-		Assert.Equal(HttpStatusCode.OK, await SignIn("ann@x.io", "one"));
+		Assert.Equal(HttpStatusCode.Unauthorized, await SignIn("ann@x.io", "one"));
 
 		Assert.Equal(HttpStatusCode.OK, await Account("forgot-password", new { Username = "ann@x.io" }));
 		var secret = Regex.Match(File.ReadAllText(Path.Combine(server.Folder, "Logs", "ServerLog.txt")), $"user {id}, reset secret (\\w+)").Groups[1].Value;
 		Assert.Equal(HttpStatusCode.BadRequest, await Account("reset-password", new { Username = "ann@x.io", PasswordResetSecret = "wrong", Password = "two" }));
 		Assert.Equal(HttpStatusCode.OK, await Account("reset-password", new { Username = "ann@x.io", PasswordResetSecret = secret, Password = "two" }));
-		Assert.Equal(HttpStatusCode.Unauthorized, await SignIn("ann@x.io", "one"));
-
-		Assert.Equal(HttpStatusCode.OK, await Status(HttpMethod.Put, $"ui-api/users/{id}/email", new { Email = "ann2@x.io" }, admin));
-		Assert.Equal(HttpStatusCode.OK, await Status(HttpMethod.Put, $"ui-api/users/{id}/password", new { Password = "three" }, admin));
-		Assert.Equal(HttpStatusCode.OK, await SignIn("ann2@x.io", "three"));
+		Assert.True(new PasswordHasher().VerifyPassword((await users.GetUsersAsync(default, id)).Single().Password, "two"));
 
 		using (var updater = await settings.GetUpdaterForGlobalScopeAsync(default))
 		{
@@ -60,8 +57,9 @@ public class UserServiceTests
 		Assert.Equal(HttpStatusCode.OK, await Status(HttpMethod.Delete, $"ui-api/users/{id}/custom-work-time", null, admin));
 		Assert.Equal(new[] { 1 }, settings.GetSnapshot().GetWorkTimeCustomWorkTime().Select(c => c.UserId));
 
-		Assert.Equal(HttpStatusCode.OK, await Status(HttpMethod.Post, $"ui-api/users/{id}/lock", new { LockSecret = "again" }, admin));
-		Assert.Equal(HttpStatusCode.Unauthorized, await SignIn("ann2@x.io", "three"));
+		// An archived user's allowed operations hold no lock, e-mail or password change.
+		Assert.Equal(HttpStatusCode.Forbidden, await Status(HttpMethod.Post, $"ui-api/users/{id}/lock", new { LockSecret = "again" }, admin));
+		Assert.Equal(HttpStatusCode.Forbidden, await Status(HttpMethod.Put, $"ui-api/users/{id}/email", new { Email = "ann2@x.io" }, admin));
 		Assert.Equal(HttpStatusCode.Forbidden, await Status(HttpMethod.Delete, "ui-api/users/1", null, admin));
 
 		using (var updater = await settings.GetUpdaterAsync(SettingsScopesFactory.Create(id), null, default))
@@ -81,6 +79,14 @@ public class UserServiceTests
 		Assert.Equal(new[] { 1 }, (await teams.GetAllAsync(default)).Single(t => t.Id == team.Id).Members.Select(m => m.UserId));
 		Assert.Empty(await notifications.GetAllAsync(id, default));
 		Assert.Null(settings.GetSnapshot(SettingsScopesFactory.Create(id)).GetValue("Theme"));
+
+		// The administrator's own address is stored as sign-in looks it up; an empty one is refused.
+		Assert.Equal(HttpStatusCode.OK, await Status(HttpMethod.Put, "ui-api/users/1/email", new { Email = " Boss2@Example.org " }, admin));
+		Assert.Equal(HttpStatusCode.Unauthorized, await SignIn("admin@example.com", "secret"));
+		admin = UsersTests.Basic("boss2@example.org", "secret");
+		Assert.Equal(HttpStatusCode.BadRequest, await Status(HttpMethod.Put, "ui-api/users/1/email", new { Email = "" }, admin));
+		Assert.Equal(HttpStatusCode.OK, await Status(HttpMethod.Put, "ui-api/users/1/password", new { Password = "three" }, admin));
+		Assert.Equal(HttpStatusCode.OK, await SignIn("boss2@example.org", "three"));
 	}
 
 	[Fact]
@@ -89,7 +95,7 @@ public class UserServiceTests
 		using var server = new ServerHost(UsersTests.AdministratorSettings());
 		var users = server.Services.GetRequiredService<IUserDatabase>();
 		Task<ServerUser> SaveAsync(string key, string username, Func<ServerUser, ServerUser> change) =>
-			users.SaveAsync(change(ServerUser.CreateNew(ManicTimeUser.Type, key, username, username, null, null, null, null, 0)), default);
+			users.SaveAsync(change(ServerUser.CreateNew(ManicTimeUser.Type, key, username, username, null, null, null, null, 0).Archive()), default);
 		var expired = await SaveAsync("a", "a", u => u.ForgetPassword("s", DateTime.Now.AddDays(-2)));
 		var recent = await SaveAsync("b", "b", u => u.ForgetPassword("s", DateTime.Now));
 		var deleted = await SaveAsync("c", "c", u => u.Delete());

@@ -28,13 +28,13 @@ namespace Oblatix.ManicTime.Server.Notifications
             var successNotification = CreateNotification.User(
                 userId, notificationKey, NotificationType.Success, null, successNotificationTranslationKey, TranslationValues);
 
-            // Created lazily because the URL embeds the exception message, which is known only
+            // Created lazily because the URL embeds the full exception text, which is known only
             // on failure.
             Func<Exception, CreateNotification> createErrorNotification = ex =>
                 CreateNotification.User(userId,
                     notificationKey,
                     NotificationType.Error,
-                    Urls.Message(ex.Message, UrlMessageType.Error, null),
+                    Urls.Message(ex.ToString(), UrlMessageType.Error, null),
                     errorContentTranslationKey,
                     TranslationValues);
 

@@ -15,7 +15,7 @@ public class ExceptionFilter : IExceptionFilter
 		int? statusCode = context.Exception switch
 		{
 			NotFoundException => StatusCodes.Status404NotFound,
-			ValidationException or OperationValidationException => StatusCodes.Status400BadRequest,
+			ValidationException or OperationValidationException or ArgumentException => StatusCodes.Status400BadRequest,
 			ConcurrencyException => StatusCodes.Status409Conflict,
 			UnauthorizedAccessException => StatusCodes.Status403Forbidden,
 			TimeoutException => StatusCodes.Status503ServiceUnavailable,

@@ -77,7 +77,7 @@ public class V3ActivitiesController : Controller
 
             // A null or empty timestamp is expected to parse to null, which selects a full read
             // below instead of an incremental one.
-            var updatedAfter = string.IsNullOrEmpty(updatedAfterTimestamp) ? null : RandomSequence.TryParse(updatedAfterTimestamp, out var position) ? position : throw new ValidationException("Invalid updatedAfterTimestamp.");
+            var updatedAfter = RandomSequence.Parse(updatedAfterTimestamp);
 
             // When lastCreated is given it takes precedence: fromTime, toTime and
             // updatedAfterTimestamp are then ignored.

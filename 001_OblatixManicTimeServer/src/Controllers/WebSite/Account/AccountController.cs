@@ -14,7 +14,6 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Account;
 /// ask for a password reset and set a new password with the reset secret. Wrong secrets give 400.
 /// </summary>
 [ApiController]
-[ArgumentExceptionFilter]
 [AllowAnonymous]
 [Route("ui-api/account")]
 public class AccountController : ControllerBase

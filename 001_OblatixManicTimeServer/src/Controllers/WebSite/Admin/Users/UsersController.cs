@@ -21,7 +21,6 @@ public record SetPasswordRequest(string Password);
 /// permit.
 /// </summary>
 [ApiController]
-[ArgumentExceptionFilter]
 [Authorize]
 [Route("ui-api/users")]
 public class UsersController : ControllerBase
@@ -71,7 +70,10 @@ public class UsersController : ControllerBase
 	public async Task ChangeEmailAsync(int userId, ChangeEmailRequest request, CancellationToken cancellationToken)
 	{
 		await GetUserAsync(userId, ServerUserOperation.ChangeEmail, cancellationToken).ConfigureAwait(false);
-		await _userService.ChangeUserEmailAsync(userId, request.Email, cancellationToken).ConfigureAwait(false);
+		var userSource = (ManicTimeUser)_userService.CreateUserSource(request.Email);
+		if (!userSource.ValidateEmail())
+			throw new ArgumentException($"'{request.Email}' is not an e-mail address.");
+		await _userService.ChangeUserEmailAsync(userId, userSource.UserKey, cancellationToken).ConfigureAwait(false);
 	}
 
 	[HttpPost("{userId}/lock")]

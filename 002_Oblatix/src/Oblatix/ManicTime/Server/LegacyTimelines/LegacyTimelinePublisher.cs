@@ -34,11 +34,6 @@ public class LegacyTimelinePublisher
 			throw new OperationValidationException("Missing schema name.");
 		}
 
-		if (updates.EnvironmentId != null)
-		{
-			await _timelineEnvironmentDatabase.SaveAsync(new TimelineEnvironment(updates.EnvironmentId, updates.DeviceName ?? updates.EnvironmentId), cancellationToken).ConfigureAwait(false);
-		}
-
 		using var _ = await _timelineLockService.LockTimelineForUpdateAsync(timelineKey, TimeSpan.FromSeconds(10), cancellationToken).ConfigureAwait(false);
 
 		var timeline = await _timelineService.GetTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false)
@@ -88,6 +83,11 @@ public class LegacyTimelinePublisher
 		catch (Exception e) when (e is KeyNotFoundException or XmlException)
 		{
 			throw new OperationValidationException($"Invalid publish of timeline {timelineKey}: {e.Message}");
+		}
+
+		if (updates.EnvironmentId != null)
+		{
+			await _timelineEnvironmentDatabase.SaveAsync(new TimelineEnvironment(updates.EnvironmentId, updates.DeviceName ?? updates.EnvironmentId), cancellationToken).ConfigureAwait(false);
 		}
 
 		return await _timelineService.AppendChangesAsync(changes, cancellationToken).ConfigureAwait(false);

@@ -125,7 +125,7 @@ public class TagService
 			var parts = new[] { (Start: interval.Start, End: interval.End) };
 			foreach (var cut in cuts)
 			{
-				parts = parts.SelectMany(p => new[] { (p.Start, p.End < cut.Start ? p.End : cut.Start), (p.Start > cut.End ? p.Start : cut.End.ToOffset(p.Start.Offset), p.End) }).ToArray();
+				parts = parts.SelectMany(p => new[] { (p.Start, p.End < cut.Start ? p.End : cut.Start), (p.Start > cut.End ? p.Start : cut.End.ToOffset(p.Start.Offset), p.End) }).Where(p => p.Item1 < p.Item2).ToArray();
 			}
 
 			var remaining = parts.Select(p => ActivityTimeInterval.CreateValidOrNull(p.Start, p.End)).OfType<ActivityTimeInterval>().ToArray();

@@ -141,8 +141,8 @@ public class ProductivityController: Controller
                     .JoinIntervals()
                     .Select(i => new TimelineDetailsActivityViewModel(
                         new ActivityReportActivity() { GroupId = (int)productivityCategory.Type, Name = productivityCategory.Name, StartTime = i.Start, EndTime = i.End },
-                        i.Start < fromTime ? fromTime : i.Start,
-                        i.End > toTime ? toTime : i.End,
+                        i.Start.DateTime < fromTime ? new DateTimeOffset(fromTime, i.Start.Offset) : i.Start,
+                        i.End.DateTime > toTime ? new DateTimeOffset(toTime, i.End.Offset) : i.End,
                         false, 
                         null,
                         null))

@@ -34,8 +34,6 @@ public sealed class EntityValues
 		return new EntityValues(result);
 	}
 
-	public IEnumerable<string> Names => _values.Properties().Select(p => p.Name);
-
 	/// <summary>The value of that field, or default when it is missing.</summary>
 	public T? Get<T>(string name)
 	{

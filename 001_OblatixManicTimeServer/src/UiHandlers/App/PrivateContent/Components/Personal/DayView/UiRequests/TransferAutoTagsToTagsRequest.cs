@@ -50,7 +50,7 @@ public class TransferAutoTagsToTagsRequestHandler : IRequestHandler<TransferAuto
 	public async Task<Unit> Handle(TransferAutoTagsToTagsRequest request, CancellationToken cancellationToken)
 	{
 		// Parsed case-insensitively; an unknown mode throws before anything is saved.
-		var tagMode = Enum.TryParse<TagMode>(request.TagMode, true, out var mode) && Enum.IsDefined(mode) ? mode : throw new Shared.OperationValidationException($"Unknown tag mode {request.TagMode}.");
+		var tagMode = Enum.Parse<TagMode>(request.TagMode, true);
 		var user = await _tagEditingUserHelper.GetUserForTagEditingAsync(request.UserId, cancellationToken).ConfigureAwait(false);
 		var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
 
