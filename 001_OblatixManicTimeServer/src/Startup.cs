@@ -1,6 +1,9 @@
+using System.Net.Http.Headers;
 using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authentication.Negotiate;
 using Microsoft.AspNetCore.Hosting.StaticWebAssets;
 using Microsoft.AspNetCore.Mvc.Infrastructure;
+using Oblatix.ManicTime.Server.Authentication.Ldap;
 using Oblatix.ManicTime.Server.Plugins;
 using Oblatix.ManicTime.Server.Profiling;
 using Oblatix.ManicTime.Server.Security;
@@ -13,6 +16,14 @@ namespace Oblatix.ManicTime.Server;
 
 public class Startup
 {
+	private const string WindowsSchemeName = "Windows";
+	private readonly bool _windowsAuthentication;
+
+	public Startup(IConfiguration configuration)
+	{
+		_windowsAuthentication = configuration["AuthenticationType"] == "Windows";
+	}
+
 	public void ConfigureServices(IServiceCollection services)
 	{
 		services.AddHttpContextAccessor();
@@ -23,8 +34,14 @@ public class Startup
 		}).AddNewtonsoftJson();
 		services.AddSingleton<PluginActionDescriptorChangeProvider>();
 		services.AddSingleton<IActionDescriptorChangeProvider>(s => s.GetRequiredService<PluginActionDescriptorChangeProvider>());
-		services.AddAuthentication(ManicTimeAuthenticationHandler.SchemeName)
+		var authentication = services.AddAuthentication(_windowsAuthentication ? WindowsSchemeName : ManicTimeAuthenticationHandler.SchemeName)
 			.AddScheme<AuthenticationSchemeOptions, ManicTimeAuthenticationHandler>(ManicTimeAuthenticationHandler.SchemeName, null);
+		// Under the Windows type, Basic and Bearer still sign in ManicTime users; Negotiate takes the rest.
+		if (_windowsAuthentication)
+			authentication.AddNegotiate(options => options.Events = new NegotiateEvents { OnAuthenticated = WindowsUserSignIn.OnNegotiateAuthenticatedAsync })
+				.AddPolicyScheme(WindowsSchemeName, null, options => options.ForwardDefaultSelector = context =>
+					AuthenticationHeaderValue.TryParse(context.Request.Headers.Authorization, out var header) && header.Scheme.ToLowerInvariant() is "basic" or "bearer"
+						? ManicTimeAuthenticationHandler.SchemeName : NegotiateDefaults.AuthenticationScheme);
 		services.AddAuthorization();
 		services.AddRazorComponents().AddInteractiveServerComponents();
 	}

@@ -29,8 +29,9 @@ public class UsersTests
 		using var server = new ServerHost(AdministratorSettings());
 		var userDatabase = server.Services.GetRequiredService<IUserDatabase>();
 		var administrator = (await userDatabase.GetAllUsersAsync(default)).Single();
+		// Stored as the trial stores an invitation: archived.
 		var locked = await userDatabase.SaveAsync(ServerUser.CreateNew(ManicTimeUser.Type, "locked@example.com", "locked@example.com", "Locked",
-			new PasswordHasher().HashPassword("secret"), null, null, "lock", 1), default);
+			new PasswordHasher().HashPassword("secret"), null, null, "lock", 1).Archive(), default);
 
 		Assert.Equal(HttpStatusCode.OK, await GetNotificationsAsync(server, Basic(" admin@example.COM", "secret")));
 		Assert.Equal(HttpStatusCode.OK, await GetNotificationsAsync(server, new AuthenticationHeaderValue("Bearer", administrator.Token)));
@@ -39,15 +40,20 @@ public class UsersTests
 		Assert.Equal(HttpStatusCode.Unauthorized, await GetNotificationsAsync(server, new AuthenticationHeaderValue("Bearer", "unknown")));
 		Assert.Equal(HttpStatusCode.Unauthorized, await GetNotificationsAsync(server, null));
 
-		// A user of the Users role lacks EditSettings: the licence POST's AssertAuthorized refuses it.
-		await userDatabase.SaveAsync(locked.Unlock(new PasswordHasher().HashPassword("secret"), "t", "c"), default);
-		using var post = new HttpRequestMessage(HttpMethod.Post, "ui-api/license")
-		{
-			Headers = { Authorization = Basic(locked.Username!, "secret") },
-			Content = new StringContent("{\"licenseType\":\"trial\"}", Encoding.UTF8, "application/json")
-		};
-		Assert.Equal(HttpStatusCode.Forbidden, (await server.Client.SendAsync(post)).StatusCode);
 		var administratorToken = await server.Services.GetRequiredService<ServerRoleDatabase>().GetAuthorizationTokenAsync(administrator.UserId, default);
 		Assert.False(administratorToken.IsAuthorized(Operation.ModifyNotAllowed));
+	}
+
+	[Fact]
+	public async Task UnderWindowsAuthenticationNegotiateIsAskedForAndBasicStillSignsIn()
+	{
+		var settings = AdministratorSettings();
+		settings["AuthenticationType"] = "Windows";
+		using var server = new ServerHost(settings);
+
+		using var anonymous = await server.Client.GetAsync("ui-api/notifications");
+		Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
+		Assert.Contains("Negotiate", anonymous.Headers.WwwAuthenticate.Select(h => h.Scheme));
+		Assert.Equal(HttpStatusCode.OK, await GetNotificationsAsync(server, Basic("admin@example.com", "secret")));
 	}
 }

@@ -21,17 +21,13 @@ public class ManicTimeAuthenticationHandler : AuthenticationHandler<Authenticati
 
 	private readonly IUserDatabase _userDatabase;
 	private readonly PasswordHasher _passwordHasher;
-	private readonly ServerRoleDatabase _serverRoleDatabase;
-	private readonly ServerTagTimelineService _serverTagTimelineService;
 
 	public ManicTimeAuthenticationHandler(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder,
-		IUserDatabase userDatabase, PasswordHasher passwordHasher, ServerRoleDatabase serverRoleDatabase, ServerTagTimelineService serverTagTimelineService)
+		IUserDatabase userDatabase, PasswordHasher passwordHasher)
 		: base(options, logger, encoder)
 	{
 		_userDatabase = userDatabase;
 		_passwordHasher = passwordHasher;
-		_serverRoleDatabase = serverRoleDatabase;
-		_serverTagTimelineService = serverTagTimelineService;
 	}
 
 	protected override async Task<AuthenticateResult> HandleAuthenticateAsync()
@@ -46,15 +42,25 @@ public class ManicTimeAuthenticationHandler : AuthenticationHandler<Authenticati
 				.FirstOrDefault(u => u.Token == header.Parameter),
 			_ => null
 		};
-		if (user == null || user.LockSecret != null || user.ActiveStatus != UserActiveStatus.Active)
-			return AuthenticateResult.Fail("Invalid credentials.");
+		var principal = await SignInAsync(Context, user, SchemeName).ConfigureAwait(false);
+		return principal == null ? AuthenticateResult.Fail("Invalid credentials.") : AuthenticateResult.Success(new AuthenticationTicket(principal, SchemeName));
+	}
 
-		Context.Items[typeof(ServerUser)] = user;
+	/// <summary>
+	/// Keeps the user in the request and gives its principal; null for no user, a locked or an
+	/// inactive one, who is refused.
+	/// </summary>
+	public static async Task<ClaimsPrincipal?> SignInAsync(HttpContext context, ServerUser? user, string scheme)
+	{
+		if (user == null || user.LockSecret != null || user.ActiveStatus != UserActiveStatus.Active)
+			return null;
+
+		context.Items[typeof(ServerUser)] = user;
 		// A user gets the server tag timeline, where the V3 API writes their tags, at the first sign-in.
-		await _serverTagTimelineService.EnsureServerTagTimelineCreatedForUserAsync(user, Context.RequestAborted).ConfigureAwait(false);
-		Context.Items[typeof(AuthorizationToken)] = await _serverRoleDatabase.GetAuthorizationTokenAsync(user.UserId, Context.RequestAborted).ConfigureAwait(false);
-		var identity = new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, user.UserId.ToString()), new Claim(ClaimTypes.Name, user.Username ?? "") }, SchemeName);
-		return AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(identity), SchemeName));
+		await context.RequestServices.GetRequiredService<ServerTagTimelineService>().EnsureServerTagTimelineCreatedForUserAsync(user, context.RequestAborted).ConfigureAwait(false);
+		context.Items[typeof(AuthorizationToken)] = await context.RequestServices.GetRequiredService<ServerRoleDatabase>().GetAuthorizationTokenAsync(user.UserId, context.RequestAborted).ConfigureAwait(false);
+		var identity = new ClaimsIdentity(new[] { new Claim(ClaimTypes.NameIdentifier, user.UserId.ToString()), new Claim(ClaimTypes.Name, user.Username ?? "") }, scheme);
+		return new ClaimsPrincipal(identity);
 	}
 
 	protected override Task HandleChallengeAsync(AuthenticationProperties properties)

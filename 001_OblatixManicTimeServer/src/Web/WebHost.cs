@@ -42,6 +42,7 @@ public class WebHost : IWebHost
 			.ConfigureLogging(logging => logging.ClearProviders())
 			.ConfigureWebHostDefaults(web => web
 				.UseStartup<TStartup>()
+				.UseSetting("AuthenticationType", _appSettings.GetSnapshot().AuthenticationType())
 				.UseUrls(urls)
 				.UseContentRoot(AppContext.BaseDirectory)
 				.UseWebRoot(FileServer.WebRootPath))
