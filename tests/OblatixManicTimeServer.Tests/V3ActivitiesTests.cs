@@ -70,7 +70,7 @@ public class V3ActivitiesTests
 	}
 
 	[Fact]
-	public async Task BadEditsStaleChangeIdsAndOtherUsersTimelinesAreRefused()
+	public async Task BadEditsAndStaleChangeIdsAreRefusedAndAnUnchangedTimelineReadsIncrementally()
 	{
 		using var server = new ServerHost(UsersTests.AdministratorSettings());
 		var activities = "api/timelines/" + await TagTimelineKeyAsync(server) + "/activities";
