@@ -1,7 +1,6 @@
 #pragma warning disable IDE0005
 
 using Oblatix.ManicTime.Server.Licenses;
-using Oblatix.ManicTime.Shared.Error;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 using System;
