@@ -4,6 +4,7 @@ using System.Xml.Linq;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsolete;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace OblatixManicTimeServer.Tests;
@@ -93,5 +94,10 @@ public class LicenseSetupTests
 		var mail = JObject.Parse((await SendAsync(server, HttpMethod.Get, "ui-api/settings/email")).Body);
 		Assert.True((bool)mail["mailingEnabled"]! && (bool)mail["authEnabled"]!);
 		Assert.Equal("xxxxxxxxx", (string?)mail["password"]);
+
+		// Without the setup operation neither user check answers.
+		await server.Services.GetRequiredService<ServerRoleDatabase>().RemoveUserFromAllServerRolesAsync(administrator.UserId, default);
+		foreach (var check in new[] { "setup/checkUser?clientUsername=admin@example.com", "setup-obsolete/checkUser?clientUsername=DOM%5Cbob&updateClientPassword=true" })
+			Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(server, HttpMethod.Get, "ui-api/" + check)).Status);
 	}
 }

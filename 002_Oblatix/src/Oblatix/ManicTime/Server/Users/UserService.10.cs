@@ -27,7 +27,7 @@ public partial class UserService : IUserService
             string.IsNullOrEmpty(manicTimeUser.Token) || string.IsNullOrEmpty(manicTimeUser.CookieSecret))
             throw new ArgumentException("UnlockUser arguments are missing.");
         var users = await _userDatabase.GetAsync(
-                UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), CancellationToken.None)
+                UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken)
             .ConfigureAwait(false);
         var authenticatedUser = users.SingleOrDefault();
         if (authenticatedUser?.LockSecret == null ||

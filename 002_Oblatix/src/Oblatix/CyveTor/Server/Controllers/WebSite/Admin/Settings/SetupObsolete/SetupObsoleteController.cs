@@ -53,6 +53,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
         [Route("checkUser")]
         public bool CheckUser(string clientUsername, string clientPassword, bool updateClientPassword)
         {
+            _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
             var isAuthorized = _authorizationTokenAccessor.Token.IsAuthorized(Operation.ModifyNotAllowed);
             if (isAuthorized)
                 return true;

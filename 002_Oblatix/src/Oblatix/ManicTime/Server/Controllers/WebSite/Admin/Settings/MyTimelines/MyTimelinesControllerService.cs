@@ -60,18 +60,18 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimeline
             throw new OperationValidationException($"Cannot merge same timeline!");
          }
 
-         // Each timeline is locked separately and only for its own step, waiting at most 10
-         // seconds. The import lock is released before the source lock is taken, so the two are
-         // never held together.
-         using (await _timelineLockService.LockTimelineForUpdateAsync(serverTagTimeline.TimelineKey, TimeSpan.FromSeconds(10), cancellationToken: cancellationToken).ConfigureAwait(false))
-         {
-            // Overwrite mode lets imported source tags replace what the server tag timeline
-            // already holds.
-            await _tagImportService.ImportFromTimelineAsync(serverTagTimeline, sourceTimeline, TagMode.Overwrite, cancellationToken).ConfigureAwait(false);
-         }
-
+         // Each lock waits at most 10 seconds. The source stays locked from before the import
+         // until it is deleted, so no update reaches it in between; the server tag timeline is
+         // locked only for the import.
          using (await _timelineLockService.LockTimelineForUpdateAsync(sourceTimeline.TimelineKey, TimeSpan.FromSeconds(10), cancellationToken: cancellationToken).ConfigureAwait(false))
          {
+            using (await _timelineLockService.LockTimelineForUpdateAsync(serverTagTimeline.TimelineKey, TimeSpan.FromSeconds(10), cancellationToken: cancellationToken).ConfigureAwait(false))
+            {
+               // Overwrite mode lets imported source tags replace what the server tag timeline
+               // already holds.
+               await _tagImportService.ImportFromTimelineAsync(serverTagTimeline, sourceTimeline, TagMode.Overwrite, cancellationToken).ConfigureAwait(false);
+            }
+
             await _timelineService.DeleteTimelineAsync(sourceTimeline.TimelineKey, "Merged into server tag timeline", cancellationToken: cancellationToken).ConfigureAwait(false);
          }
       }

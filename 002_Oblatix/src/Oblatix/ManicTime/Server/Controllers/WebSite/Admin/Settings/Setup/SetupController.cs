@@ -59,6 +59,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
             bool updateClientPassword,
             CancellationToken cancellationToken)
         {
+            _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
             if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ModifyNotAllowed))
                 return ClientValidStatus.Success;
             
