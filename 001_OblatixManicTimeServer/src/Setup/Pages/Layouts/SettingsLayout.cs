@@ -14,7 +14,7 @@ namespace Oblatix.ManicTime.Server.Setup.Pages.Layouts;
 /// Frame for a setup wizard page: title, page content, a loading overlay, and a footer with
 /// OK/Cancel or Next/Finish/Back buttons chosen from the parameters below.
 /// </summary>
-public class SettingsLayout : ComponentBase
+public class SettingsLayout : ComponentBase, IDisposable
 {
     /// <summary>
     /// Scope attribute added to every element so the component's isolated CSS rules match its
@@ -23,6 +23,7 @@ public class SettingsLayout : ComponentBase
     private const string ScopeAttribute = "b-3aos6213il";
 
     private CancellationTokenSource? _cancellationTokenSource;
+    private IDisposable? _logSubscription;
     private bool _isLoading;
 
     [Parameter]
@@ -122,9 +123,8 @@ public class SettingsLayout : ComponentBase
 
     protected override async Task OnInitializedAsync()
     {
-        // The subscription is never disposed, so it lives as long as the observable keeps it,
-        // including after the component is gone.
-        LogObservable.Subscribe(OnLoadingContextChanged);
+        // The subscription is disposed with the component.
+        _logSubscription = LogObservable.Subscribe(OnLoadingContextChanged);
 
         // Translations are always loaded for "en" without cancellation; until this completes,
         // Translate returns null and the buttons render with empty text.
@@ -153,6 +153,8 @@ public class SettingsLayout : ComponentBase
         LoadingText = loadingContextChanged.LoadingText;
         InvokeAsync(StateHasChanged);
     }
+
+    public void Dispose() => _logSubscription?.Dispose();
 
     private string? Translate(string key)
     {

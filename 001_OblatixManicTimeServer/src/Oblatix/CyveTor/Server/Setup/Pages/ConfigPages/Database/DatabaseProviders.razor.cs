@@ -196,9 +196,11 @@ public class DatabaseProviders : ComponentBase
 		builder.CloseElement();
 		builder.CloseElement();
 		// SQLite needs no database server, so nothing below the select is rendered for it or
-		// before any provider is chosen; the create/existing choice stays at its last value.
+		// before any provider is chosen; the create/existing choice goes back to "new", as the
+		// radios are rendered anew with "new" checked.
 		if (SelectedDatabaseProvider == null || SelectedDatabaseProvider == "SQLite")
 		{
+			_createNewDatabase = true;
 			return;
 		}
 		builder.OpenElement(50, "p");
