@@ -1,7 +1,7 @@
 namespace Oblatix.ManicTime.Server.Users;
 
 /// <summary>
-/// The names under which the other pieces call two of the methods.
+/// The names under which the other parts of the class call two of its methods.
 /// </summary>
 public partial class UserService
 {
