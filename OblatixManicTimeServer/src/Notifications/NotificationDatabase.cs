@@ -103,10 +103,10 @@ namespace Oblatix.ManicTime.Server.Notifications
 
                 // Read under the lock so the "before" snapshot matches what the batch will
                 // overwrite.
-                var notificationsAfter = await _documentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
+                var storedNotifications = await _documentDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false);
 
                 // Notification before and after has the same id
-                notificationsBefore = notificationsAfter
+                notificationsBefore = storedNotifications
                     .Where(n => notificationsToUpdate.ContainsKey(n.Id))
                     .ToDictionary(n => n.Id, n => n.CreateNotification());
 

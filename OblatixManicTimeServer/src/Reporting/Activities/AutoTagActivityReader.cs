@@ -52,18 +52,18 @@ public class AutoTagActivityReader
 
         // Memoizes the schema lookup per rule timeline. Both the dependency lookup and
         // AutoTagService use it, so each match runs once per call.
-        Dictionary<AutoTagRuleTimeline, string[]> _timelineKeysByRuleTimeline = new();
+        Dictionary<AutoTagRuleTimeline, string[]> timelineKeysByRuleTimeline = new();
 
         string[] GetAutoTagRuleTimelineKeys(AutoTagRuleTimeline ruleTimeline)
         {
-            if (!_timelineKeysByRuleTimeline.TryGetValue(ruleTimeline, out var result))
+            if (!timelineKeysByRuleTimeline.TryGetValue(ruleTimeline, out var result))
             {
                 result = otherTimelineFromSameOwnerByTimelineKey.Values
                     .Where(t => t.Schema.Type.Name.EqualsIgnoringCase(ruleTimeline.SchemaName))
                     .Select(t => t.TimelineKey)
                     .ToArray();
 
-                _timelineKeysByRuleTimeline.Add(ruleTimeline, result);
+                timelineKeysByRuleTimeline.Add(ruleTimeline, result);
             }
 
             return result;

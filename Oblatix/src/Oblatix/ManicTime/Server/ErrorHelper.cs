@@ -28,11 +28,11 @@ namespace Oblatix.ManicTime.Server
         public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey,
             CancellationToken cancellationToken)
         {
-            var timelineCnfiguration = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            var timelineDetails = await GetTimelineDetailsAsync(timelineKey, cancellationToken).ConfigureAwait(false);
 
-            return timelineCnfiguration == null
+            return timelineDetails == null
                 ? $"Error on timeline {timelineKey}. {ex}"
-                : $"Error on timeline {timelineCnfiguration.Item1}, {timelineCnfiguration.Item2}, {timelineCnfiguration.Item3}, {timelineCnfiguration.Item4}. {ex}";
+                : $"Error on timeline {timelineDetails.Item1}, {timelineDetails.Item2}, {timelineDetails.Item3}, {timelineDetails.Item4}. {ex}";
         }
 
 
@@ -42,7 +42,7 @@ namespace Oblatix.ManicTime.Server
         /// building the message cannot hide the first error.
         /// </summary>
         [ItemCanBeNull]
-        private async Task<Tuple<string, string, string, string>?> CreateTimelineAsync(string timelineKey,
+        private async Task<Tuple<string, string, string, string>?> GetTimelineDetailsAsync(string timelineKey,
             CancellationToken cancellationToken)
         {
             try

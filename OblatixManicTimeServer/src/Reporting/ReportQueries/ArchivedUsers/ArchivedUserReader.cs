@@ -63,7 +63,7 @@ public class ArchivedUserReader
         // Each owner is reduced to one span, from their earliest shifted start date to their
         // latest shifted end date. The span is what gets compared, so a user active before From
         // and again after To counts as active even with nothing inside the range.
-        var inactiveUsers = timelineActivitySummaries
+        var activeUsers = timelineActivitySummaries
             .GroupBy(t => timelineByPublishKey[t.TimelinePublishKey].OwnerId)
             .Select(g => (Owner: archivedUserById[g.Key],
                           FirstActivityStartDate: g.Min(t => t.FirstActivityStartTime).ShiftedStartDate(dayStartShift),
@@ -71,9 +71,9 @@ public class ArchivedUserReader
             .Where(x => x.LastActivityEndDate >= query.From && x.FirstActivityStartDate <= query.To)
             .Select(x => x.Owner);
 
-        // Users whose timelines have no summaries never appear in inactiveUsers, so they are
+        // Users whose timelines have no summaries never appear in activeUsers, so they are
         // returned as inactive.
-        var processedUsers = archivedUserById.Values.Except(inactiveUsers).ToArray();
+        var processedUsers = archivedUserById.Values.Except(activeUsers).ToArray();
 
         return processedUsers;
     }

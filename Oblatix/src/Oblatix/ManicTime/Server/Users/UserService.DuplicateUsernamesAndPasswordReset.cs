@@ -17,14 +17,14 @@ public partial class UserService : IUserService
         var usersGroupedByUsername = usersWithUsername.GroupBy(u => u.Username, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.ToArray());
         var duplicateUsers = usersGroupedByUsername.Where(r => r.Value.Length > 1);
 
-        foreach (var username in duplicateUsers)
+        foreach (var usernameGroup in duplicateUsers)
         {
-            var windowsUser = _globalAppSettings.GetSnapshot().AuthenticationType() == "Windows"? _windowsUserFinder.Find(username.Key): null;
-            var activeUser = windowsUser != null ? username.Value.SingleOrDefault(x => x.UserKey == windowsUser.UserKey) ?? username.Value[0] : username.Value[0];
+            var windowsUser = _globalAppSettings.GetSnapshot().AuthenticationType() == "Windows"? _windowsUserFinder.Find(usernameGroup.Key): null;
+            var activeUser = windowsUser != null ? usernameGroup.Value.SingleOrDefault(x => x.UserKey == windowsUser.UserKey) ?? usernameGroup.Value[0] : usernameGroup.Value[0];
 
             // If we found match, rename all users that are not the matched one.
             // If we did not have a match, just rename all users but the first one.
-            var usersToRename = username.Value.Where(u => u != activeUser);
+            var usersToRename = usernameGroup.Value.Where(u => u != activeUser);
 
             int renameIndex = 0;
             foreach (var userToRename in usersToRename)

@@ -103,12 +103,12 @@ public class ProductivityController: Controller
             var activities = new List<KeyValuePair<CategoryGroupKey, ActivityReportActivity[]>>();
             foreach (var timeline in timelines)
             {
-                var actvs = await _localActivityReader.GetActivitiesAsync(
+                var timelineActivities = await _localActivityReader.GetActivitiesAsync(
                     timeline, (DateTimeSeconds)fromTime, (DateTimeSeconds)toTime, cacheId, cancellationToken).ConfigureAwait(false);
 
                 // Activities without a group are left out. The key pairs the schema type name with
                 // the group hash, so equal hashes from different timeline types stay apart.
-                actvs
+                timelineActivities
                     .Where(a => a.Group != null)
                     .GroupBy(a => a.Group!.KeyHash)
                     .Select(g => new KeyValuePair<CategoryGroupKey, ActivityReportActivity[]>(new CategoryGroupKey(timeline.Schema.Type.Name, g.Key), g.ToArray()))

@@ -36,7 +36,7 @@ public class JsonDeploymentFile
 	}
 }
 
-public static class Runner
+public static class DeploymentFileValidation
 {
 	/// <summary>
 	/// Throws when the file is missing or, with allSections, one of the sections the tracker

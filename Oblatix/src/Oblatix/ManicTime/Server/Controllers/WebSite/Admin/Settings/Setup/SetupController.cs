@@ -69,8 +69,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
                 if (string.IsNullOrEmpty(clientUsername))
                     return ClientValidStatus.Invalid;
 
-                var globalAppSettings = _globalAppSettings.GetSnapshot();
-                if (globalAppSettings.AuthenticationType() == "ManicTime")
+                var settingsSnapshot = _globalAppSettings.GetSnapshot();
+                if (settingsSnapshot.AuthenticationType() == "ManicTime")
                 {
                     var manicTimeUsers = await _userDatabase.GetAsync(UserDatabaseQuery.All
                         .WithUserTypeAndKey("ManicTime", clientUsername.ToLower()), cancellationToken);
@@ -90,7 +90,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
 
                 if (!updateClientPassword)
                 {
-                    var deploymentFile = globalAppSettings.GetDeploymentContent();
+                    var deploymentFile = settingsSnapshot.GetDeploymentContent();
                     deploymentFile.SucceedIfNonNull(exceptUnauthorizedForModifyFile: false);
                     clientPassword = deploymentFile?.Server?.Password;
                 }

@@ -42,7 +42,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
             var deploymentFile = _globalAppSettings.GetSnapshot().GetDeploymentFile();
             if (deploymentFile == null)
                 return null;
-            Runner.AssertNotNull(deploymentFile, true);
+            DeploymentFileValidation.AssertNotNull(deploymentFile, true);
 
             var cyveTorSettings = JsonDeploymentFile.CreateCyveTorSettingsFromJson(deploymentFile);
             return cyveTorSettings;
@@ -72,7 +72,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
                     {
                         var deploymentFile = _globalAppSettings.GetSnapshot().GetDeploymentFile();
                         if (deploymentFile != null)
-                            Runner.AssertNotNull(deploymentFile, false);
+                            DeploymentFileValidation.AssertNotNull(deploymentFile, false);
                         SettingsServer? settings = deploymentFile?.Server;
                         clientPassword = settings?.Password;
                     }
@@ -219,9 +219,9 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
                     CancellationToken.None);
 
             var serializer = new MemoryXmlSerializer<CyveTorSettings>();
-            var json = serializer.Serialize(JsonDeploymentFile.CreateCyveTorSettingsFromJson(newDeploymentFile),
+            var xml = serializer.Serialize(JsonDeploymentFile.CreateCyveTorSettingsFromJson(newDeploymentFile),
                 false, true, true);
-            var memoryStream = new MemoryStream(new UTF8Encoding(true).GetBytes(json));
+            var memoryStream = new MemoryStream(new UTF8Encoding(true).GetBytes(xml));
 
             Response.Headers.Add("Content-Disposition", "attachment; filename=CyveTorSettings.xml");
 
@@ -235,7 +235,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
         {
             var deploymentFile = _globalAppSettings.GetSnapshot().GetDeploymentFile();
             if (deploymentFile != null)
-                Runner.AssertNotNull(deploymentFile, false);
+                DeploymentFileValidation.AssertNotNull(deploymentFile, false);
 
             if (!updateClientPassword)
                 if (newDeploymentFile.Server != null)
@@ -247,7 +247,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
                 if (!string.IsNullOrEmpty(newDeploymentFile.Database?.Password))
                     newDeploymentFile.Database.Password = deploymentFile?.Database?.Password;
 
-            Runner.AssertNotNull(newDeploymentFile);
+            DeploymentFileValidation.AssertNotNull(newDeploymentFile);
 
             if (!_authorizationTokenAccessor.Token.IsAuthorized(Operation.ModifyNotAllowed))
                 using (var global = await _globalAppSettings.GetUpdaterForGlobalScopeAsync(cancellationToken).ConfigureAwait(false))
