@@ -21,7 +21,6 @@ public class ExternalSourceActivityReaderWithCaching
 	public async Task<ExternalSourceActivityReaderResult> GetActivitiesAsync(Timeline timeline, DateTimeSeconds fromTime, DateTimeSeconds toTime, string cacheId,
 		CancellationToken cancellationToken = default)
 	{
-		ExternalSourceActivityReaderResult value = await _reader.GetActivitiesAsync(timeline, fromTime, toTime, cacheId, cancellationToken);
-		return value;
+		return await _reader.GetActivitiesAsync(timeline, fromTime, toTime, cacheId, cancellationToken);
 	}
 }

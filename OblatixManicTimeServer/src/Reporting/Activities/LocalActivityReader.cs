@@ -35,12 +35,10 @@ public class LocalActivityReader
 
 		// The whole async stream is materialized so the result can be cached and enumerated more
 		// than once.
-		var ret = await _activityReader.GetAsync(
+		return await _activityReader.GetAsync(
 				new GetActivitiesQuery.General(new[] { timeline.TimelineKey }, fromTime, toTime),
 				cancellationToken)
 			.ToArrayAsync(cancellationToken)
 			.ConfigureAwait(false);
-
-		return ret;
 	}
 }

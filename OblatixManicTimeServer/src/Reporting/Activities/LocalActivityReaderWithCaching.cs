@@ -21,7 +21,6 @@ public class LocalActivityReaderWithCaching
 	public async Task<ActivityReportActivity[]> GetActivitiesAsync(Timeline timeline, DateTimeSeconds fromTime, DateTimeSeconds toTime, string cacheId,
 		CancellationToken cancellationToken = default)
 	{
-		ActivityReportActivity[] value = await _reader.GetActivitiesAsync(timeline, fromTime, toTime, cacheId, cancellationToken);
-		return value;
+		return await _reader.GetActivitiesAsync(timeline, fromTime, toTime, cacheId, cancellationToken);
 	}
 }

@@ -73,9 +73,7 @@ public class ArchivedUserReader
 
         // Users whose timelines have no summaries never appear in activeUsers, so they are
         // returned as inactive.
-        var processedUsers = archivedUserById.Values.Except(activeUsers).ToArray();
-
-        return processedUsers;
+        return archivedUserById.Values.Except(activeUsers).ToArray();
     }
 }
 

@@ -55,8 +55,7 @@ public partial class UserService : IUserService
         var passwordHash = _passwordHasher.HashPassword(manicTimeUser.Password);
         var token = TripleDesCipher.Encrypt(manicTimeUser.Token);
         var cookieSecret = TripleDesCipher.Encrypt(manicTimeUser.CookieSecret);
-        var savedUser = await _userDatabase.SaveAsync(user.ResetPassword(passwordHash, token, cookieSecret), cancellationToken).ConfigureAwait(false);
-        return savedUser;
+        return await _userDatabase.SaveAsync(user.ResetPassword(passwordHash, token, cookieSecret), cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<ServerUser?> ResetPasswordHardAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
@@ -73,8 +72,7 @@ public partial class UserService : IUserService
         var passwordHash = _passwordHasher.HashPassword(manicTimeUser.Password);
         var token = TripleDesCipher.Encrypt(manicTimeUser.Token);
         var cookieSecret = TripleDesCipher.Encrypt(manicTimeUser.CookieSecret);
-        var savedUser = await _userDatabase.SaveAsync(user.ResetPasswordHard(passwordHash, token, cookieSecret), cancellationToken).ConfigureAwait(false);
-        return savedUser;
+        return await _userDatabase.SaveAsync(user.ResetPasswordHard(passwordHash, token, cookieSecret), cancellationToken).ConfigureAwait(false);
     }
 
     private static bool PasswordResetSecretMatches(string? storedSecret, string providedSecret)

@@ -82,8 +82,7 @@ namespace Oblatix.ManicTime.Server.Users
                 await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(user.UserId.ToString(),
                     cancellationToken).ConfigureAwait(false);
 
-                var snapshot = await _globalAppSettings.GetUpdaterAsync(new[] { new SettingsScope("User", user.UserId.ToString()) }, null, cancellationToken).ConfigureAwait(false);
-                using (var updater = snapshot)
+                using (var updater = await _globalAppSettings.GetUpdaterAsync(new[] { new SettingsScope("User", user.UserId.ToString()) }, null, cancellationToken).ConfigureAwait(false))
                 {
                     // Every root key in the user's settings scope is removed, then committed
                     // together.

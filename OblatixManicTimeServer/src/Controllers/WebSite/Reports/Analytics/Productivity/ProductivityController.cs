@@ -58,8 +58,7 @@ public class ProductivityController: Controller
     [Route("isDefined")]
     public async Task<bool> IsDefined(CancellationToken cancellationToken)
     {
-        var productivityDefined = await _timelinesViewHelper.IsProductivityDefinedAsync(cancellationToken);
-        return productivityDefined;
+        return await _timelinesViewHelper.IsProductivityDefinedAsync(cancellationToken);
     }
 
     [Authorize]
@@ -71,14 +70,12 @@ public class ProductivityController: Controller
         {
             // Without productivity categories there is nothing to map activities onto, so the
             // request yields null rather than an empty report.
-            var productivityDefined = await _timelinesViewHelper.IsProductivityDefinedAsync(cancellationToken);
-            if(!productivityDefined)
+            if(!await _timelinesViewHelper.IsProductivityDefinedAsync(cancellationToken))
             {
                 return null;
             }
             
-            var tryGetTimelineKeysFromProductivityTimelineKey = this.TryGetTimelineKeysFromProductivityTimelineKey(timelineKey, out var timelineKeys);
-            if (!tryGetTimelineKeysFromProductivityTimelineKey)
+            if (!this.TryGetTimelineKeysFromProductivityTimelineKey(timelineKey, out var timelineKeys))
             {
                 return null;
             }

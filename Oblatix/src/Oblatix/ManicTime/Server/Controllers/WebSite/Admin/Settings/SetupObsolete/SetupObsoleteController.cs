@@ -44,8 +44,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
                 return null;
             DeploymentFileValidation.AssertNotNull(deploymentFile, true);
 
-            var cyveTorSettings = JsonDeploymentFile.CreateCyveTorSettingsFromJson(deploymentFile);
-            return cyveTorSettings;
+            return JsonDeploymentFile.CreateCyveTorSettingsFromJson(deploymentFile);
         }
 
         [Authorize]
