@@ -232,7 +232,7 @@ public record DayWorkSummary(
 	/// that spans the whole shifted day is not lost.
 	/// </summary>
 	private static TimeSpanSeconds GetActiveTime(TimeOnlyInterval[] activeTimes)
-		=> (TimeSpanSeconds)activeTimes.Sum(i => i.End == i.Start ? 86400L : (long)(i.End - i.Start));
+		=> (TimeSpanSeconds)activeTimes.Sum(i => i.End == i.Start ? TimeOnlySeconds.SecondsPerDay : (long)(i.End - i.Start));
 
 	private static TimeOnlyInterval? GetDurationInterval(TimeOnlyInterval[] times)
 	{
@@ -252,7 +252,7 @@ public record DayWorkSummary(
 		// Same rule as active time: equal start and end means the first and last activity meet
 		// around the clock, so the span is a whole day rather than zero.
 		if (interval.End == interval.Start)
-			return new TimeSpanSeconds(86400L);
+			return new TimeSpanSeconds(TimeOnlySeconds.SecondsPerDay);
 
 		return interval.End - interval.Start;
 	}

@@ -249,7 +249,7 @@ public class ProductivityController: Controller
         }
 
         // Empty entries are dropped, so "productivity;a,,b;" yields the parts "productivity" and
-        // "a,,b", and line 238 turns the second part into "a" and "b". Parts after the second are
+        // "a,,b", and the comma split below turns the second part into "a" and "b". Parts after the second are
         // ignored.
         var productivityParts = productivityTimelineKey.Split(new [] { ';' }, StringSplitOptions.RemoveEmptyEntries);
         if (productivityParts.Length < 2)
