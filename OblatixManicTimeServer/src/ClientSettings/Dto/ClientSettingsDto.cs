@@ -22,7 +22,7 @@ public static class ClientSettingsExtensions
 
 	public static ClientSettingsDto GetClientSettings(this IGlobalAppSettingsSnapshot snapshot)
 	{
-		return snapshot.Get<ClientSettingsDto>(ClientSettingsKey) ?? new ClientSettingsDto((JObject?)null);
+		return snapshot.Get<ClientSettingsDto>(ClientSettingsKey) ?? new ClientSettingsDto(null);
 	}
 
 	public static void SetClientSettings(this IGlobalAppSettingsUpdater updater, ClientSettingsDto clientSettings)

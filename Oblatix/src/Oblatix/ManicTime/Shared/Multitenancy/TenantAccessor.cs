@@ -18,7 +18,7 @@ public interface ITenantAccessor
 public class TenantAccessor : ITenantAccessor
 {
 	private static readonly AsyncLocal<Tenant?> Current = new();
-	private static readonly Tenant Server = new((int?)null);
+	private static readonly Tenant Server = new(null);
 
 	public Tenant Tenant => Current.Value ?? Server;
 
