@@ -6,7 +6,7 @@ namespace Oblatix.ManicTime.Server;
 /// <summary>
 /// Autofac module; only takes effect once added to the container builder.
 /// </summary>
-internal class ServiceRegistrationModule2 : Module
+internal class LicenseDataModule : Module
 {
 	protected override void Load(ContainerBuilder builder)
 	{
