@@ -45,19 +45,19 @@ public static class LegacyEntityTextDataHelper {
         }
     }
 
-    public static string? GetTextDataFromActivity(string schemaName, string entityTypeName, int? relactedActivityId, string? activityNotes, ExpandoObject? other) {
-        return GetTextData(schemaName, entityTypeName, relactedActivityId, activityNotes, other);
+    public static string? GetTextDataFromActivity(string schemaName, string entityTypeName, int? relatedActivityId, string? activityNotes, ExpandoObject? other) {
+        return GetTextData(schemaName, entityTypeName, relatedActivityId, activityNotes, other);
     }
 
     public static string? GetTextDataFromGroup(string schemaName, string entityTypeName, ExpandoObject? other) {
         return GetTextData(schemaName, entityTypeName, null, null, other);
     }
 
-    private static string? GetTextData(string schemaName, string entityTypeName, int? relactedActivityId, string? activityNotes, ExpandoObject? other) {
+    private static string? GetTextData(string schemaName, string entityTypeName, int? relatedActivityId, string? activityNotes, ExpandoObject? other) {
         // With no extra values, no related id and no notes there is nothing to write, so null is
         // returned before the schema check.
         if (other == null || !other.Any()) {
-            if (relactedActivityId == null && activityNotes == null) {
+            if (relatedActivityId == null && activityNotes == null) {
                 return null;
             }
         }
@@ -69,8 +69,8 @@ public static class LegacyEntityTextDataHelper {
         }
 
         IEnumerable<KeyValuePair<string, object>> values = other ?? Enumerable.Empty<KeyValuePair<string, object>>();
-        if (relactedActivityId != null) {
-            values = values.Append(new KeyValuePair<string, object>("RelatedActivityId", relactedActivityId.Value));
+        if (relatedActivityId != null) {
+            values = values.Append(new KeyValuePair<string, object>("RelatedActivityId", relatedActivityId.Value));
         }
 
         if (activityNotes != null) {

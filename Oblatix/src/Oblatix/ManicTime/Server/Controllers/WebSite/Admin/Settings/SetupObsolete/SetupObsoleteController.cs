@@ -142,7 +142,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
             deploymentFile.Tracking.TrackPrivateBrowsing = trackPrivateBrowsing;
             deploymentFile.Tracking.AwayWhenInactiveFor = awayWhenInactiveFor;
 
-            ParseJsonTackingSchedule(deploymentFile, trackingScheduleEnabled, trackingScheduleWeekdays,
+            ParseJsonTrackingSchedule(deploymentFile, trackingScheduleEnabled, trackingScheduleWeekdays,
                 trackingScheduleFrom, trackingScheduleTo);
             ParseJsonTrackingLists(deploymentFile, applicationTracking, applicationsList, webSiteTracking,
                 webSitesList);
@@ -263,7 +263,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.SetupObsol
                 ? null
                 : list.SplitIntoLines(StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).ToArray();
 
-        private void ParseJsonTackingSchedule(JsonDeploymentFile deploymentFile, bool enabled,
+        private void ParseJsonTrackingSchedule(JsonDeploymentFile deploymentFile, bool enabled,
             string[]? trackingScheduleWeekdays, string? trackingScheduleFrom,
             string? trackingScheduleTo)
         {
